@@ -11,6 +11,8 @@ using System.Xml.Linq;
 using RimWorld;
 using RimWorld.Planet;
 using UnityEngine;
+using Verse.AI;
+using Verse.AI.Group;
 
 namespace Verse
 {
