@@ -298,6 +298,24 @@ namespace WorldOfRim.Extraction
             batches[table].Add(json);
         }
 
+        // --- hair styles ---
+
+        private static void CollectHairStyles(
+            Dictionary<string, long> modIdCache,
+            Dictionary<string, List<string>> batches)
+        {
+            // One row per hair def, holding its mod id, its name and its style tags, as for beards.
+            foreach (HairDef d in DefDatabase<HairDef>.AllDefsListForReading)
+            {
+                string modName = d.modContentPack?.Name ?? "Core";
+                long modId = GetModId(modName, modIdCache);
+                if (modId < 0) continue;
+
+                string tags = d.styleTags != null ? string.Join(",", d.styleTags) : "";
+                AddTo(batches, "hair_styles", $"{{\"mod_id\":{modId},\"def_name\":\"{Esc(d.defName)}\",\"style_tags\":\"{Esc(tags)}\"}}");
+            }
+        }
+
         // --- beards ---
 
         private static void CollectBeards(

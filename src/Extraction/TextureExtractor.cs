@@ -12,6 +12,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using RimWorld;
 using Verse;
@@ -530,7 +531,7 @@ namespace WorldOfRim.Extraction
             Dictionary<string, string> result = new Dictionary<string, string>();
             // Only rows with a non-null version are requested, so a mod whose row has no version
             // is absent from the result and counts as outdated.
-            string url = SupabaseClient.SUPABASE_URL + "/rest/v1/mods?select=name,version&version=not.is.null";
+            string url = SupabaseClient.SupabaseUrl + "/rest/v1/mods?select=name,version&version=not.is.null";
             string response = SupabaseClient.Get(url, false);
             // A null response or an empty array gives an empty map, which makes every running mod
             // outdated.
@@ -635,7 +636,7 @@ namespace WorldOfRim.Extraction
                     {
                         // The row is matched by exact name; the name is URL-escaped so spaces and
                         // symbols survive the query string.
-                        string modUrl = SupabaseClient.SUPABASE_URL + "/rest/v1/mods?name=eq." + Uri.EscapeDataString(kvp.Key);
+                        string modUrl = SupabaseClient.SupabaseUrl + "/rest/v1/mods?name=eq." + Uri.EscapeDataString(kvp.Key);
                         SupabaseClient.Patch(modUrl, "{\"version\":\"" + SupabaseClient.EscapeJsonPublic(kvp.Value) + "\"}", false);
                     }
                     LongEventHandler.ExecuteWhenFinished(delegate
@@ -733,7 +734,7 @@ namespace WorldOfRim.Extraction
                     // Versions are patched only after storage and metadata, so an exception
                     // earlier in this method skips the patch, leaving the old version stored and
                     // the mod outdated on the next run.
-                    string modUrl = SupabaseClient.SUPABASE_URL + "/rest/v1/mods?name=eq." + Uri.EscapeDataString(kvp.Key);
+                    string modUrl = SupabaseClient.SupabaseUrl + "/rest/v1/mods?name=eq." + Uri.EscapeDataString(kvp.Key);
                     SupabaseClient.Patch(modUrl, "{\"version\":\"" + SupabaseClient.EscapeJsonPublic(kvp.Value) + "\"}", false);
                 }
 

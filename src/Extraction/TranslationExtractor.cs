@@ -380,7 +380,7 @@ public static class TranslationExtractor
     /// Beer, lang fr, label bière and no description give
     /// {"def_name":"Beer","lang":"fr","label":"bière","description":null,"label_male":null,"label_female":null}.
     /// </summary>
-    private static void AddTranslation(List<string> output, HashSet<string> seen, string defName, string lang, string label, string description, string labelMale = null, string labelFemale = null)
+    private static void AddTranslation(List<string> output, HashSet<string> seen, string defName, string lang, string label, string description = null, string labelMale = null, string labelFemale = null)
     {
         // A row with neither label nor description is dropped even if gendered labels exist; an
         // empty label next to a description is still sent as an empty string.

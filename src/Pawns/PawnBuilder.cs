@@ -453,7 +453,7 @@ namespace WorldOfRim.Pawns
                     var apparelItems = JsonParser.SplitObjects(apparelArray);
                     // Generated clothing is removed only when at least one apparel object is
                     // present; "apparel": [] keeps it.
-                    if (apparelItems.Count > 0)
+                    if (apparelItems.Length > 0)
                     {
                         // Strip all generated default clothing so style overrides work reliably
                         pawn.apparel.DestroyAll(DestroyMode.Vanish);

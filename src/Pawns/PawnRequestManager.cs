@@ -79,7 +79,7 @@ namespace WorldOfRim.Pawns
             {
                 try
                 {
-                    string url = $"{SupabaseClient.Url}/rest/v1/streamer_config" +
+                    string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/streamer_config" +
                         $"?channel_id=eq.{Uri.EscapeDataString(channelId)}";
                     // Esc escapes backslashes and quotes so the id stays a valid JSON string
                     // inside the hand-built body.
@@ -108,7 +108,7 @@ namespace WorldOfRim.Pawns
             {
                 try
                 {
-                    string url = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                    string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                         $"?channel_id=eq.{Uri.EscapeDataString(channelId)}&status=eq.queued&order=created_at.asc";
                     string json = SupabaseClient.Get(url, useServiceKey: false);
                     // A null response or an empty JSON array means there is nothing to restore.
@@ -179,7 +179,7 @@ namespace WorldOfRim.Pawns
                             {
                                 try
                                 {
-                                    string url = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                                    string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                                         $"?id=eq.{Uri.EscapeDataString(qReqId)}";
                                     SupabaseClient.Patch(url, "{\"status\":\"queued\"}", useServiceKey: false);
                                 }
@@ -203,7 +203,7 @@ namespace WorldOfRim.Pawns
                         {
                             try
                             {
-                                string url = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                                string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                                     $"?id=eq.{Uri.EscapeDataString(reqId)}";
                                 SupabaseClient.Patch(url, "{\"status\":\"spawned\"}", useServiceKey: false);
                             }
@@ -225,7 +225,7 @@ namespace WorldOfRim.Pawns
                             {
                                 try
                                 {
-                                    string url = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                                    string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                                         $"?id=eq.{Uri.EscapeDataString(errReqId)}";
                                     SupabaseClient.Patch(url, "{\"status\":\"rejected\"}", useServiceKey: false);
                                 }
@@ -269,7 +269,7 @@ namespace WorldOfRim.Pawns
                     // The query asks only for the oldest pending row (limit=1), so at most one new
                     // request reaches the spawn queue per interval. For example, four pending rows
                     // need at least four intervals, which is 1200 ticks.
-                    string url = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                    string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                         $"?channel_id=eq.{Uri.EscapeDataString(channelId)}" +
                         $"&status=eq.pending&order=created_at.asc&limit=1";
                     string json = SupabaseClient.Get(url, useServiceKey: false);
@@ -459,7 +459,7 @@ namespace WorldOfRim.Pawns
                         try
                         {
                             // twitch_id + channel_id로 가장 최근 요청 조회
-                            string patchUrl = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                            string patchUrl = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                                 $"?twitch_id=eq.{Uri.EscapeDataString(rpt.twitchId)}" +
                                 $"&channel_id=eq.{Uri.EscapeDataString(channelId)}" +
                                 $"&status=in.(spawned,queued,resurrected)&order=created_at.desc&limit=1";
@@ -475,7 +475,7 @@ namespace WorldOfRim.Pawns
 
                             if (reqId != null)
                             {
-                                string statusUrl = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                                string statusUrl = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                                     $"?id=eq.{Uri.EscapeDataString(reqId)}";
                                 SupabaseClient.Patch(statusUrl, "{\"status\":\"dead\"}", useServiceKey: false);
                                 Verse.Log.Message($"[WorldOfRim] Pawn request {reqId} marked as dead.");
@@ -485,7 +485,7 @@ namespace WorldOfRim.Pawns
                                 // When no such row exists, a new row is posted with status dead,
                                 // the game id, and a minimal pawn_config holding the nickname,
                                 // slot_index 1 and the viewer name.
-                                string postUrl = $"{SupabaseClient.Url}/rest/v1/pawn_requests";
+                                string postUrl = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests";
                                 string configJson = $"{{\"nickname\":\"{Esc(rpt.nickname)}\",\"slot_index\":1,\"name\":\"{Esc(rpt.viewerName)}\"}}";
                                 string postBody = $"{{\"channel_id\":\"{Esc(channelId)}\",\"twitch_id\":\"{Esc(rpt.twitchId)}\",\"viewer_name\":\"{Esc(rpt.viewerName)}\",\"pawn_config\":{configJson},\"status\":\"dead\",\"game_id\":\"{Esc(rpt.gameId)}\"}}";
                                 SupabaseClient.Post(postUrl, postBody, null, useServiceKey: false);
@@ -542,7 +542,7 @@ namespace WorldOfRim.Pawns
             {
                 try
                 {
-                    string url = $"{SupabaseClient.Url}/rest/v1/pawn_requests" +
+                    string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                         $"?channel_id=eq.{Uri.EscapeDataString(channelId)}&status=eq.waiting-resurrect&limit=1";
                     string json = SupabaseClient.Get(url, useServiceKey: false);
                     if (json == null || json == "[]") return;
@@ -590,7 +590,7 @@ namespace WorldOfRim.Pawns
                             {
                                 try
                                 {
-                                    string patchUrl = $"{SupabaseClient.Url}/rest/v1/pawn_requests?id=eq.{Uri.EscapeDataString(reqId)}";
+                                    string patchUrl = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests?id=eq.{Uri.EscapeDataString(reqId)}";
                                     SupabaseClient.Patch(patchUrl, "{\"status\":\"resurrected\"}", useServiceKey: false);
                                 }
                                 catch (Exception ex) { Verse.Log.Warning("[WorldOfRim] Failed to update resurrect status: " + ex.Message); }

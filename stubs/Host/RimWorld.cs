@@ -25,9 +25,13 @@ namespace RimWorld
 
     public class StatDef : Def { }
     public class StatModifier { public StatDef stat; public float value; }
-    public class SkillDef : Def { }
-    public class WorkTypeDef : Def { public WorkTags workTags; }
-    public class TraitDegreeData { public string label; public string description; public int degree; }
+    public class SkillDef : Def { public string skillLabel; }
+    public class WorkTypeDef : Def { public WorkTags workTags; public List<SkillDef> relevantSkills = new List<SkillDef>(); public string pawnLabel, labelShort, gerundLabel; }
+    public class TraitDegreeData
+    {
+        public string label, labelMale, labelFemale, description; public int degree;
+        public List<StatModifier> statOffsets, statFactors; public List<SkillGain> skillGains;
+    }
     public class TraitDef : Def { public List<TraitDegreeData> degreeDatas = new List<TraitDegreeData>(); }
     public class BackstoryTrait { public TraitDef def; public int degree; }
     public class SkillGain { public SkillDef skill; public int amount; }
@@ -44,7 +48,7 @@ namespace RimWorld
     public class HairDef : StyleItemDef { }
     public class BeardDef : StyleItemDef { }
     public class TattooDef : StyleItemDef { public TattooType tattooType; }
-    public class HeadTypeDef : Def { public Gender gender; public bool narrow; public Vector2 hairMeshSize; public Vector2 beardMeshSize; public Vector3 beardOffset; public string graphicPath; }
+    public class HeadTypeDef : Def { public Gender gender; public bool narrow; public Vector2 hairMeshSize; public Vector2 beardMeshSize; public Vector3 beardOffset; public string graphicPath; public List<GeneDef> requiredGenes; }
     public class BodyTypeDef : Def { public Vector2 headOffset; public Vector2 bodyGraphicScale; public string bodyNakedGraphicPath; }
     public class ColorDef : Def { public Color color; }
     public class BodyPartDef : Def { }
@@ -59,8 +63,16 @@ namespace RimWorld
     public class TransportShipDef : Def { public ThingDef shipThing; }
     public class ThingCategoryDef : Def { }
     public class StuffCategoryDef : Def { }
-    public class ApparelLayerDef : Def { }
-    public class PawnRenderNodeProperties { public string texPath; public string debugLabel; }
+    public class ApparelLayerDef : Def { public int drawOrder; }
+    public class RenderSkipFlagDef : Def { }
+    public class PawnRenderNodeTagDef : Def { }
+    public enum PawnRenderNodeColorType { None, Skin, Hair, Custom, Primary }
+    public class DrawData { }
+    public class PawnRenderNodeProperties
+    {
+        public string texPath; public string debugLabel; public PawnRenderNodeColorType colorType; public PawnRenderNodeTagDef parentTagDef;
+        public Vector2 drawSize = new Vector2(1f, 1f); public float narrowCrownHorizontalOffset; public DrawData drawData;
+    }
     public class XenotypeDef : Def { public List<GeneDef> genes = new List<GeneDef>(); public string iconPath; }
     public class CustomXenotype { public string name; }
     public class BodyPartGroupList : List<BodyPartGroupDef> { }
@@ -92,7 +104,8 @@ namespace RimWorld
 
     public enum ThingCategory { None, Pawn, Item, Building, Plant, Projectile, Filth, Gas, Attachment, Mote, Ethereal }
     public class Tool { public string label; public float power; public float cooldownTime; }
-    public class VerbProperties { public float range; public int burstShotCount = 1; public float warmupTime; }
+    public class VerbProperties { public float range; public int burstShotCount = 1; public float warmupTime; public ThingDef defaultProjectile; public float defaultCooldownTime; }
+    public class ProjectileProperties { public int damageAmountBase; public int GetDamageAmount(Thing weapon) => damageAmountBase; }
     public class IngestibleProperties { public FoodTypeFlags foodType; public float nourishment; public bool isDrug; }
     public class StuffProperties
     {
@@ -105,7 +118,7 @@ namespace RimWorld
     {
         public List<ApparelLayerDef> layers = new List<ApparelLayerDef>();
         public List<BodyPartGroupDef> bodyPartGroups = new List<BodyPartGroupDef>();
-        public List<string> renderSkipFlags;
+        public List<RenderSkipFlagDef> renderSkipFlags;
         public string wornGraphicPath;
         public List<string> wornGraphicPaths = new List<string>();
     }
@@ -125,6 +138,7 @@ namespace RimWorld
         public List<GeneDef> requiredGenes = new List<GeneDef>();
         public List<Tool> tools = new List<Tool>();
         public List<VerbProperties> verbs = new List<VerbProperties>();
+        public ProjectileProperties projectile;
         public List<CompProperties> comps = new List<CompProperties>();
         public List<Type> inspectorTabs;
         public List<InspectTabBase> inspectorTabsResolved;
@@ -268,6 +282,7 @@ namespace RimWorld
     public class Trait
     {
         public TraitDef def; public int degree; public bool forced;
+        public int Degree => degree;
         public Trait(TraitDef def, int degree = 0, bool forced = false) { this.def = def; this.degree = degree; this.forced = forced; }
     }
     public class TraitSet
@@ -293,7 +308,8 @@ namespace RimWorld
     public class SkillRecord
     {
         public SkillDef def; public int Level; public Passion passion;
-        public float xpSinceLastLevel;
+        public float xpSinceLastLevel, xpSinceMidnight;
+        public bool TotallyDisabled;
     }
     public class Pawn_SkillTracker
     {
@@ -373,7 +389,7 @@ namespace RimWorld
         public void ClearAllRelations() => relatedPawns.Clear();
     }
 
-    public class Thought_Memory { public ThoughtDef def; public Pawn otherPawn; }
+    public class Thought_Memory { public ThoughtDef def; public Pawn otherPawn; public int age; }
     public class MemoryThoughtHandler
     {
         public List<Thought_Memory> Memories = new List<Thought_Memory>();
@@ -395,7 +411,7 @@ namespace RimWorld
 
     public class Pawn_StyleTracker { public BeardDef beardDef; public TattooDef FaceTattoo, BodyTattoo; }
 
-    public class Gene { public GeneDef def; }
+    public class Gene { public GeneDef def; public bool Active = true; }
     public class Pawn_GeneTracker
     {
         public XenotypeDef Xenotype;

@@ -916,6 +916,14 @@ namespace Verse
             return IntVec3.Invalid;
         }
     }
+
+    public class MentalStateDef : Def { }
+
+    public static class GenCollection
+    {
+        static readonly System.Random random = new System.Random();
+        public static T RandomElement<T>(this IList<T> list) => list.Count == 0 ? default : list[random.Next(list.Count)];
+    }
 }
 
 namespace Verse.Sound
@@ -929,7 +937,6 @@ namespace Verse.Sound
 
 namespace Verse.AI
 {
-    public class MentalStateDef : Def { }
 
     public class MentalStateHandler
     {
