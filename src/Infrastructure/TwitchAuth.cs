@@ -130,7 +130,7 @@ namespace WorldOfRim.Infrastructure
                 "&scope=" + Scopes;
 
             StartListener();
-            System.Diagnostics.Process.Start(authUrl);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(authUrl) { UseShellExecute = true });
             Log.Message("[WorldOfRim] Twitch OAuth: browser opened, waiting for callback...");
         }
 

@@ -146,8 +146,8 @@ namespace WorldOfRim.Pawns
         }
 
         /// <summary>
-        /// Each dictionary is saved as two parallel lists whose indexes match. During PostLoadInit
-        /// both maps are rebuilt from those lists by pairing entries index by index, stopping at
+        /// Each dictionary is saved as two parallel lists whose indexes match. In the LoadingVars pass,
+        /// the one that reads those lists, both maps are rebuilt from those lists by pairing entries index by index, stopping at
         /// the shorter list, and a later duplicate key overwrites an earlier one.
         /// </summary>
         public override void ExposeData()
@@ -179,7 +179,7 @@ namespace WorldOfRim.Pawns
             Scribe_Collections.Look(ref twitchIds, "twitchIdKeys", LookMode.Value);
             Scribe_Collections.Look(ref mappedIds, "twitchIdValues", LookMode.Value);
 
-            if (Scribe.mode == LoadSaveMode.PostLoadInit)
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
                 registry = new Dictionary<int, TwitchInfo>();
                 if (thingIds != null && infos != null)
