@@ -146,9 +146,10 @@ namespace WorldOfRim.Pawns
         }
 
         /// <summary>
-        /// Each dictionary is saved as two parallel lists whose indexes match. In the LoadingVars pass,
-        /// the one that reads those lists, both maps are rebuilt from those lists by pairing entries index by index, stopping at
-        /// the shorter list, and a later duplicate key overwrites an earlier one.
+        /// Each dictionary is saved as two parallel lists whose indexes match. In the LoadingVars
+        /// pass, the one that reads the lists, both maps are rebuilt from them by pairing entries
+        /// index by index, stopping at the shorter list, and a later duplicate key overwrites an
+        /// earlier one.
         /// </summary>
         public override void ExposeData()
         {
