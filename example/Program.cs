@@ -90,7 +90,7 @@ quit";
                 ListPawns(StartingPawnUtility.StartingAndOptionalPawns);
                 break;
             case "randomize":
-                StartingPawnUtility.RandomizeInPlace(StartingPawnUtility.StartingAndOptionalPawns[n]);
+                StartingPawnUtility.StartingAndOptionalPawns[n] = StartingPawnUtility.RandomizeInPlace(StartingPawnUtility.StartingAndOptionalPawns[n]);
                 ListPawns(StartingPawnUtility.StartingAndOptionalPawns);
                 break;
             case "start":

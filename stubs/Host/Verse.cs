@@ -370,7 +370,7 @@ namespace Verse
             Scribe_Values.Look(ref Position.x, "x"); Scribe_Values.Look(ref Position.z, "z");
             bool player = faction != null && faction.IsPlayer;
             Scribe_Values.Look(ref player, "player");
-            if (Scribe.mode == LoadSaveMode.LoadingVars && player) faction = Faction.OfPlayer;
+            if (Scribe.mode == LoadSaveMode.LoadingVars && player) faction = Find.FactionManager?.AllFactionsListForReading.FirstOrDefault(f => f.IsPlayer);
         }
         public override string ToString() => LabelShort + thingIDNumber;
     }
@@ -605,7 +605,10 @@ namespace Verse
         /// <summary>Reads a save written by Save into a new game, then finalizes it.</summary>
         public static Game Load(string path)
         {
+            // The stand-in does not save the world's factions: the running game's are kept.
+            var factions = Current.Game?.World.factionManager;
             var game = new Game();
+            if (factions != null) game.World.factionManager = factions;
             Scribe.LoadFrom(path, game.ExposeData);
             game.FinalizeInit();
             return game;
