@@ -7,7 +7,7 @@ using WorldOfRim.Example;
 
 HostStart.StartBackend();
 HostStart.LoadMod();
-Console.WriteLine("World of Rim loaded. Type 'help' for commands.");
+Console.WriteLine("World of Rim loaded; backend stand-in at " + Environment.GetEnvironmentVariable(WorldOfRim.Stubs.Backend.BackendRedirect.EnvVar) + ". Type 'help' for commands.");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -28,7 +28,7 @@ class Dialog_ModSettings : Window
     public override void Close(bool doCloseSound = true) { HostStart.Mod.WriteSettings(); base.Close(doCloseSound); }
 }
 
-static class Commands
+public static class Commands
 {
     const string Help = @"settings                 open the mod settings window and draw it
 draw [n]                 draw the open windows n times (pumping queued events first)
@@ -44,6 +44,7 @@ randomize <i>            randomize starting pawn i
 start                    start the colony on a small map with the starting pawns
 tick <n>                 run n game ticks
 select <name>            select a pawn by name and draw its inspector tabs
+kill <name>              a pawn dies (as it may in the game)
 tabs                     draw the selected pawn's inspector tabs again
 labels                   draw the map's pawn labels
 language <folder>        change the language (a Languages/<folder>)
@@ -107,11 +108,10 @@ quit";
                 ListPawns(Find.CurrentMap.mapPawns.AllPawns);
                 break;
             case "select":
-                var pawn = Find.CurrentMap.mapPawns.AllPawns.FirstOrDefault(x => x.Name?.ToStringFull.Contains(arg, StringComparison.OrdinalIgnoreCase) == true)
-                    ?? throw new ArgumentException("no pawn named " + arg);
-                Find.Selector.Select(pawn);
+                Find.Selector.Select(Named(arg));
                 Tabs();
                 break;
+            case "kill": Named(arg).Kill(null); break;
             case "tabs": Tabs(); break;
             case "labels":
                 foreach (var p in Find.CurrentMap.mapPawns.AllPawns) GenMapUI.DrawPawnLabel(p, default);
@@ -129,6 +129,10 @@ quit";
             default: Console.WriteLine("unknown command; type 'help'"); break;
         }
     }
+
+    static Pawn Named(string name) =>
+        Find.CurrentMap.mapPawns.AllPawns.FirstOrDefault(x => x.Name?.ToStringFull.Contains(name, StringComparison.OrdinalIgnoreCase) == true)
+        ?? throw new ArgumentException("no pawn named " + name);
 
     static void Draw(int times)
     {

@@ -1,0 +1,83 @@
+// A running colony: viewer requests, pool refill, status sync, a ban, the Twitch tab and labels.
+using RimWorld;
+using Verse;
+using WorldOfRim.Example;
+using WorldOfRim.Pawns;
+using Xunit;
+using static WorldOfRim.Tests.Session;
+
+namespace WorldOfRim.Tests;
+
+[Collection("session")]
+public class ColonyTests
+{
+    static Pawn Viewer(string twitchId) => TwitchPawnData.Instance.FindPawnByTwitchId(twitchId);
+    static string Status(string requestId) =>
+        HostStart.Server.Table("pawn_requests").Single(r => r["id"].ToString() == requestId)["status"].ToString();
+
+    [Fact]
+    public void ViewersArriveTakeTheirStatusesAndABanBringsAReplacement()
+    {
+        Run("world", "generate", "pawns 3", "start", "tick 300");
+        // Followers without a character get one, and the unnamed pool is refilled.
+        WaitFor(() => Logged("Generated 1 pawns for Twitch viewers") && Logged("Pawn pool refilled"));
+        Assert.Single(HostStart.Server.Table("world_pawns"), r => r["twitch_id"].ToString() == "200000006");
+        Assert.True(HostStart.Server.Table("pawn_pool").Count > 2);
+
+        // The pending drop-pod request arrives, is reported spawned and recorded in the pool.
+        WaitFor(() => Logged("Pawn request received: SubDave"));
+        Run("tick 60");
+        Pawn dave = Viewer("200000004");
+        Assert.Equal("Sub", ((NameTriple)dave.Name).First);
+        WaitFor(() => Status("5f1d2c3b-4a59-4e68-8d7c-0b1a2c3d4e5f") == "spawned");
+        Assert.Contains(Find.LetterStack.letters, l => l.text.Contains("Dave arrived by drop pod"));
+
+        // Roles from Helix became statuses and first names.
+        foreach (var p in Find.CurrentMap.mapPawns.AllPawns.Where(p => TwitchPawnData.Instance.TryGetInfo(p, out _)))
+        {
+            TwitchPawnData.Instance.TryGetInfo(p, out var info);
+            Assert.Equal(TwitchStatusHelper.ToLabel(TwitchStatusHelper.Parse(info.status)), ((NameTriple)p.Name).First);
+        }
+
+        // The banned viewer walks in; the next sync strikes him down and a replacement arrives in his gear.
+        WaitFor(() => { Run("tick 30"); return Viewer("200000006") != null; });
+        Pawn frank = Viewer("200000006");
+        var gear = frank.apparel.WornApparel.Select(a => a.def).ToList();
+        int before = Find.CurrentMap.mapPawns.AllPawns.Count(p => !p.Dead);
+        Run("tick 3800");
+        WaitFor(() => { Run("tick 1"); return frank.Dead; });
+        Assert.Equal(before, Find.CurrentMap.mapPawns.AllPawns.Count(p => !p.Dead));
+        Assert.Contains(Find.LetterStack.letters, l => l.def == LetterDefOf.Death && l.text.Contains("Frank"));
+        var replacement = Find.CurrentMap.mapPawns.AllPawns.Last();
+        Assert.All(gear, g => Assert.Contains(replacement.apparel.WornApparel, a => a.def == g));
+        // A viewer's death is reported; a resurrection bought for it brings the pawn back.
+        const string daveRequest = "5f1d2c3b-4a59-4e68-8d7c-0b1a2c3d4e5f";
+        Viewer("200000004").Kill(null);
+        WaitFor(() => { Run("tick 60"); return Status(daveRequest) == "dead"; });
+        string resurrect = HostStart.Server.Insert("pawn_requests", "{\"channel_id\":\"100000001\",\"twitch_id\":\"200000004\",\"viewer_name\":\"SubDave\",\"spawn_type\":\"resurrect\",\"status\":\"waiting-resurrect\"}")["id"].ToString();
+        WaitFor(() => { Run("tick 60"); return Status(resurrect) == "resurrected"; });
+        Assert.False(Viewer("200000004").Dead);
+    }
+
+    [Fact]
+    public void TwitchTabFetchesFollowAndSubscriptionAndLabelsAreDrawn()
+    {
+        Run("world", "generate", "pawns 1", "start");
+        Pawn pawn = Find.CurrentMap.mapPawns.AllPawns[0];
+        TwitchPawnData.Instance.RegisterPawn(pawn, new TwitchInfo { twitchId = "200000004", status = "subscriber" });
+        Find.Selector.Select(pawn);
+        Run("tabs");
+        TwitchPawnData.Instance.TryGetInfo(pawn, out var info);
+        WaitFor(() => { Run("tabs"); return info.followLoaded; });
+        Assert.True(info.followMonths > 12);
+        Assert.True(info.subMonths >= 1);
+
+        var output = new StringWriter();
+        var console = Console.Out;
+        HostInput.Quiet = false;
+        Console.SetOut(output);
+        try { Run("labels"); }
+        finally { Console.SetOut(console); HostInput.Quiet = true; }
+        Assert.Contains("label: " + pawn.LabelShort, output.ToString());
+    }
+}
