@@ -38,6 +38,16 @@ public class SessionTests
     }
 
     [Fact]
+    public void SavedSessionIsWrittenRestoredAndValidated()
+    {
+        string file = Directory.GetFiles(Scribe.DataDir, "Mod_fr.ixlelin.worldofrim_*.xml").Single();
+        Assert.Contains(Main.Settings.twitchAccessToken, File.ReadAllText(file));
+        TwitchAuth.RestoreFromSettings();
+        WaitFor(() => Logged("restored session as TestStreamer"));
+        Assert.True(TwitchAuth.IsAuthenticated);
+    }
+
+    [Fact]
     public void ClientWritesCountsAndReportsFailures()
     {
         var rows = new List<string> { "{\"def_name\":\"T1\",\"lang\":\"xx\",\"label\":\"a\"}", "{\"def_name\":\"T2\",\"lang\":\"xx\",\"label\":\"b\"}" };
