@@ -32,7 +32,8 @@ public static class Commands
 {
     const string Help = @"settings                 open the mod settings window and draw it
 draw [n]                 draw the open windows n times (pumping queued events first)
-click <label>            click a button or float-menu option by its label, then draw
+click <label>            click a button by its label, then draw
+option <label>           pick an option of the open float menu, then draw
 check <n>                toggle the n-th checkbox of the top window, then draw
 type <n> <text>          type text into the n-th text field, then draw
 close                    close the top window
@@ -62,6 +63,15 @@ quit";
             case "settings": Find.WindowStack.Add(new Dialog_ModSettings()); Draw(1); break;
             case "draw": Draw(n); break;
             case "click": HostInput.Clicks.Add(arg); Draw(1); break;
+            case "option":
+                var menu = Find.WindowStack.Windows.OfType<FloatMenu>().LastOrDefault() ?? throw new InvalidOperationException("no float menu open");
+                HostInput.Clicks.Add(arg);
+                HostInput.BeginFrame();
+                menu.DoWindowContents(default);
+                HostInput.EndFrame();
+                HostInput.Clicks.Remove(arg);
+                Draw(1);
+                break;
             case "check": HostInput.CheckboxClicks.Add(n); Draw(1); break;
             case "type":
                 var parts = arg.Split(' ', 2);
