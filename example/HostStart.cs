@@ -50,7 +50,7 @@ public static class HostStart
         string root = ModRoot();
         var about = XElement.Load(Path.Combine(root, "About", "About.xml"));
         Content = new ModContentPack((string)about.Element("name"), root, (string)about.Element("packageId"));
-        Content.ModMetaData.ModVersion = (string)about.Element("modVersion") ?? "1.0.0";
+        Content.ModMetaData.ModVersion = (string)about.Element("modVersion") ?? "";
         Content.ModMetaData.Icon = new Texture2D(64, 64); // blank placeholder: the mod ships no icon
         LoadedModManager.RunningModsListForReading.Add(Content);
         LanguageDatabase.activeLanguage = new LoadedLanguage("English");
