@@ -117,24 +117,14 @@ namespace WorldOfRim.Infrastructure
         /// <summary>Uploads a PNG to the textures bucket at path, replacing what is there.</summary>
         public static bool UploadToStorage(string path, byte[] pngBytes)
         {
-            LastError = null;
-            try
+            string escaped = string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
+            return Request(client =>
             {
-                using (var client = new WebClient())
-                {
-                    AddAuth(client);
-                    client.Headers[HttpRequestHeader.ContentType] = "image/png";
-                    client.Headers["x-upsert"] = "true";
-                    string escaped = string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
-                    client.UploadData(SupabaseUrl + "/storage/v1/object/" + TextureBucket + "/" + escaped, "POST", pngBytes);
-                    return true;
-                }
-            }
-            catch (Exception ex)
-            {
-                LastError = Describe(ex);
-                return false;
-            }
+                client.Headers[HttpRequestHeader.ContentType] = "image/png";
+                client.Headers["x-upsert"] = "true";
+                client.UploadData(SupabaseUrl + "/storage/v1/object/" + TextureBucket + "/" + escaped, "POST", pngBytes);
+                return "";
+            }) != null;
         }
 
         /// <summary>Escapes text for the inside of a JSON string literal; null gives "".</summary>
@@ -166,17 +156,30 @@ namespace WorldOfRim.Infrastructure
         /// </summary>
         private static string Send(string method, string url, string body, string prefer, bool useServiceKey)
         {
+            return Request(client =>
+            {
+                client.Encoding = Encoding.UTF8;
+                if (prefer != null) client.Headers["Prefer"] = prefer;
+                if (method == "GET") return client.DownloadString(url);
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                return client.UploadString(url, method, body ?? "");
+            });
+        }
+
+        /// <summary>
+        /// Runs call on a client that carries the bearer token; returns its result, or null with
+        /// LastError set when it throws.
+        /// </summary>
+        private static string Request(Func<WebClient, string> call)
+        {
             LastError = null;
             try
             {
                 using (var client = new WebClient())
                 {
-                    AddAuth(client);
-                    client.Encoding = Encoding.UTF8;
-                    if (prefer != null) client.Headers["Prefer"] = prefer;
-                    if (method == "GET") return client.DownloadString(url);
-                    client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    return client.UploadString(url, method, body ?? "");
+                    if (!string.IsNullOrEmpty(SupabaseToken))
+                        client.Headers["Authorization"] = "Bearer " + SupabaseToken;
+                    return call(client);
                 }
             }
             catch (Exception ex)
@@ -184,12 +187,6 @@ namespace WorldOfRim.Infrastructure
                 LastError = Describe(ex);
                 return null;
             }
-        }
-
-        private static void AddAuth(WebClient client)
-        {
-            if (!string.IsNullOrEmpty(SupabaseToken))
-                client.Headers["Authorization"] = "Bearer " + SupabaseToken;
         }
 
         /// <summary>The HTTP status and body of a refused request, else the exception's message.</summary>
