@@ -90,7 +90,7 @@ public static class HostStart
         Def<FactionDef>("PlayerColony", d => { d.isPlayer = true; d.label = "New Arrivals"; });
         Def<FactionDef>("OutlanderCivil", d => { d.label = "civil outlander union"; d.colorSpectrum = new List<Color> { new Color(0.3f, 0.6f, 0.3f) }; });
         Def<FactionDef>("TribeCivil", d => { d.label = "gentle tribe"; d.colorSpectrum = new List<Color> { new Color(0.6f, 0.5f, 0.3f) }; });
-        Def<FactionDef>("Pirate", d => { d.label = "pirate gang"; d.colorSpectrum = new List<Color> { new Color(0.6f, 0.2f, 0.2f) }; });
+        Def<FactionDef>("Pirate", d => { d.label = "pirate gang"; d.permanentEnemy = true; d.colorSpectrum = new List<Color> { new Color(0.6f, 0.2f, 0.2f) }; });
         Def<BackstoryDef>("Colonist_Childhood", d => { d.slot = BackstorySlot.Childhood; d.title = "colony child"; });
         Def<BackstoryDef>("Colonist_Adulthood", d => { d.slot = BackstorySlot.Adulthood; d.title = "colonist"; });
         foreach (var n in new[] { "Bob", "Shaved", "Long", "Mop", "Pigtails", "Fancybun", "Curly" }) Def<HairDef>(n);

@@ -57,6 +57,11 @@ public class ColonyTests
         string resurrect = HostStart.Server.Insert("pawn_requests", "{\"channel_id\":\"100000001\",\"twitch_id\":\"200000004\",\"viewer_name\":\"SubDave\",\"spawn_type\":\"resurrect\",\"status\":\"waiting-resurrect\"}")["id"].ToString();
         WaitFor(() => { Run("tick 60"); return Status(resurrect) == "resurrected"; });
         Assert.False(Viewer("200000004").Dead);
+
+        // A raid arrives in a hostile faction, not in the colony.
+        string raid = HostStart.Server.Insert("pawn_requests", "{\"channel_id\":\"100000001\",\"twitch_id\":\"200000009\",\"viewer_name\":\"RaiderRay\",\"pawn_config\":{\"name\":\"RaiderRay\"},\"spawn_type\":\"raid_edge_walk\",\"status\":\"pending\"}")["id"].ToString();
+        WaitFor(() => { Run("tick 60"); return Status(raid) == "spawned"; });
+        Assert.True(Viewer("200000009").Faction.HostileTo(Faction.OfPlayer));
     }
 
     [Fact]

@@ -98,6 +98,7 @@ namespace RimWorld
         public bool hidden;
         public bool humanlikeFaction = true;
         public bool isPlayer;
+        public bool permanentEnemy;
     }
 
     public class PawnKindDef : Def { public ThingDef race; }
@@ -228,8 +229,12 @@ namespace RimWorld
         {
             foreach (var o in AllFactionsListForReading)
             {
-                f.relations.Add(new FactionRelation { other = o });
-                o.relations.Add(new FactionRelation { other = f });
+                // A permanent enemy starts hostile to every other faction; the rest start neutral.
+                bool enemy = f.def.permanentEnemy || o.def.permanentEnemy;
+                var kind = enemy ? FactionRelationKind.Hostile : FactionRelationKind.Neutral;
+                int goodwill = enemy ? -100 : 0;
+                f.relations.Add(new FactionRelation { other = o, kind = kind, baseGoodwill = goodwill });
+                o.relations.Add(new FactionRelation { other = f, kind = kind, baseGoodwill = goodwill });
             }
             f.loadID = AllFactionsListForReading.Count;
             AllFactionsListForReading.Add(f);
