@@ -52,9 +52,15 @@ public static class HostStart
         Content = new ModContentPack((string)about.Element("name"), root, (string)about.Element("packageId"));
         Content.ModMetaData.ModVersion = (string)about.Element("modVersion") ?? "";
         Content.ModMetaData.Icon = new Texture2D(64, 64); // blank placeholder: the mod ships no icon
+        // The game's own content comes first; the defs that the start adds are its defs. It has no folder here.
+        LoadedModManager.RunningModsListForReading.Add(new ModContentPack("Core", Path.Combine(root, "Core"), "core"));
         LoadedModManager.RunningModsListForReading.Add(Content);
         LanguageDatabase.activeLanguage = new LoadedLanguage("English");
         AddDefs();
+        // The mod's own defs, as the game reads them from its Defs folder (the mod ships HediffDefs).
+        foreach (string file in Directory.GetFiles(Path.Combine(root, "Defs"), "*.xml", SearchOption.AllDirectories))
+            foreach (var el in XElement.Load(file).Elements("HediffDef"))
+                Def<HediffDef>((string)el.Element("defName"), d => { d.label = (string)el.Element("label"); d.lethalSeverity = (float?)el.Element("lethalSeverity") ?? -1f; d.modContentPack = Content; });
 
         var modAssembly = typeof(WorldOfRim.Main).Assembly;
         var modType = modAssembly.GetTypes().First(t => t.IsSubclassOf(typeof(Mod)) && !t.IsAbstract);
@@ -73,6 +79,13 @@ public static class HostStart
         return d;
     }
 
+    /// <summary>Blank placeholder textures at path + each suffix, as the game loads the defs' textures at start; gives path.</summary>
+    static string Placeholders(string path, params string[] suffixes)
+    {
+        foreach (var s in suffixes) ContentFinder<Texture2D>.Loaded[path + s] = new Texture2D(64, 64);
+        return path;
+    }
+
     /// <summary>The defs src/ looks up by name or through DefOf, and those the seeded pawn configs name.</summary>
     static void AddDefs()
     {
@@ -83,8 +96,10 @@ public static class HostStart
         Def<ThingDef>("TunnelHiveSpawner", d => d.thingClass = typeof(TunnelHiveSpawner));
         var fabric = Def<StuffCategoryDef>("Fabric");
         Def<ThingDef>("Cloth", d => { d.stuffProps = new StuffProperties(); d.stuffProps.categories.Add(fabric); });
-        Def<ThingDef>("Apparel_Pants", d => { d.thingClass = typeof(Apparel); d.apparel = new ApparelProperties(); d.stuffCategories.Add(fabric); });
-        Def<ThingDef>("Gun_Autopistol", d => { d.isWeapon = true; d.verbs.Add(new VerbProperties { range = 25f }); });
+        foreach (var n in new[] { "Apparel_Pants", "Apparel_Duster", "Apparel_CowboyHat" })
+            Def<ThingDef>(n, d => { d.thingClass = typeof(Apparel); d.apparel = new ApparelProperties(); d.stuffCategories.Add(fabric); });
+        DefDatabase<ThingDef>.GetNamed("Apparel_Pants").apparel.wornGraphicPath = Placeholders("Things/Apparel/Pants", "_Male_north", "_Male_south", "_Male_east");
+        Def<ThingDef>("Gun_Autopistol", d => { d.isWeapon = true; d.verbs.Add(new VerbProperties { range = 25f }); d.graphicData = new GraphicData { texPath = Placeholders("Things/Weapons/Autopistol", "") }; });
         Def<ThingDef>("Ship_Shuttle");
         Def<TransportShipDef>("Ship_Shuttle", d => d.shipThing = DefDatabase<ThingDef>.GetNamed("Ship_Shuttle"));
         Def<FactionDef>("PlayerColony", d => { d.isPlayer = true; d.label = "New Arrivals"; });
@@ -94,6 +109,7 @@ public static class HostStart
         Def<BackstoryDef>("Colonist_Childhood", d => { d.slot = BackstorySlot.Childhood; d.title = "colony child"; });
         Def<BackstoryDef>("Colonist_Adulthood", d => { d.slot = BackstorySlot.Adulthood; d.title = "colonist"; });
         foreach (var n in new[] { "Bob", "Shaved", "Long", "Mop", "Pigtails", "Fancybun", "Curly" }) Def<HairDef>(n);
+        DefDatabase<HairDef>.GetNamed("Bob").texPath = Placeholders("Things/Hair/Bob", "");
         Def<BeardDef>("BeardFull"); Def<BeardDef>("NoBeard");
         foreach (var n in new[] { "Male", "Female", "Hulk", "Thin", "Fat" }) Def<BodyTypeDef>(n);
         Def<HeadTypeDef>("Male_AverageNormal", d => d.gender = Gender.Male);

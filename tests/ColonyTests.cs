@@ -14,6 +14,8 @@ public class ColonyTests
     static Pawn Viewer(string twitchId) => TwitchPawnData.Instance.FindPawnByTwitchId(twitchId);
     static string Status(string requestId) =>
         HostStart.Server.Table("pawn_requests").Single(r => r["id"].ToString() == requestId)["status"].ToString();
+    static string Request(string twitchId, string spawnType) => HostStart.Server.Insert("pawn_requests",
+        $"{{\"channel_id\":\"100000001\",\"twitch_id\":\"{twitchId}\",\"viewer_name\":\"V{twitchId}\",\"pawn_config\":{{\"name\":\"V{twitchId}\"}},\"spawn_type\":\"{spawnType}\",\"status\":\"pending\"}}")["id"].ToString();
 
     [Fact]
     public void ViewersArriveTakeTheirStatusesAndABanBringsAReplacement()
@@ -47,6 +49,7 @@ public class ColonyTests
         Run("tick 3800");
         WaitFor(() => { Run("tick 1"); return frank.Dead; });
         Assert.Equal(before, Find.CurrentMap.mapPawns.AllPawns.Count(p => !p.Dead));
+        Assert.Contains(frank.health.hediffSet.hediffs, h => h.def.defName == "WoR_BannedFromTwitch");
         Assert.Contains(Find.LetterStack.letters, l => l.def == LetterDefOf.Death && l.text.Contains("Frank"));
         var replacement = Find.CurrentMap.mapPawns.AllPawns.Last();
         Assert.All(gear, g => Assert.Contains(replacement.apparel.WornApparel, a => a.def == g));
@@ -58,10 +61,11 @@ public class ColonyTests
         WaitFor(() => { Run("tick 60"); return Status(resurrect) == "resurrected"; });
         Assert.False(Viewer("200000004").Dead);
 
-        // A raid arrives in a hostile faction, not in the colony.
-        string raid = HostStart.Server.Insert("pawn_requests", "{\"channel_id\":\"100000001\",\"twitch_id\":\"200000009\",\"viewer_name\":\"RaiderRay\",\"pawn_config\":{\"name\":\"RaiderRay\"},\"spawn_type\":\"raid_edge_walk\",\"status\":\"pending\"}")["id"].ToString();
-        WaitFor(() => { Run("tick 60"); return Status(raid) == "spawned"; });
+        // A raid arrives in a hostile faction, not in the colony; a stranger in black arrives in black.
+        string raid = Request("200000009", "raid_edge_walk"), stranger = Request("200000008", "stranger_in_black");
+        WaitFor(() => { Run("tick 60"); return Status(raid) == "spawned" && Status(stranger) == "spawned"; });
         Assert.True(Viewer("200000009").Faction.HostileTo(Faction.OfPlayer));
+        Assert.Contains(Viewer("200000008").apparel.WornApparel, a => a.def.defName == "Apparel_CowboyHat");
     }
 
     [Fact]

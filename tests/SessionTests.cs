@@ -122,13 +122,15 @@ public class SessionTests
     }
 
     [Fact]
-    public void UploadsDefsTranslationsAndOneTexture()
+    public void UploadsDefsTranslationsAndTextures()
     {
         WaitFor(() => Logged("Textures : 100%"));
-        var texture = Assert.Single(Server.Table("textures"));
-        string key = Assert.Single(Server.StorageKeys(), k => k.EndsWith(".png"));
-        Assert.Equal("textures/" + texture["storage_path"], key);
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Server.StorageObject(key).Take(4));
+        var paths = Server.Table("textures").Select(t => t["storage_path"].ToString()).ToList();
+        Assert.Contains("World_of_Rim/ModIcon/fr_ixlelin_worldofrim_none.png", paths);
+        Assert.Contains("Core/Hair/Bob_none.png", paths);
+        Assert.Contains("Core/WornBody/Apparel_Pants_Male_north.png", paths);
+        foreach (string path in paths)
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Server.StorageObject("textures/" + path).Take(4));
         Assert.Equal("1.0.0", Rows("mods", "name", "World of Rim").Single()["version"].ToString());
         WaitFor(() => Logged("Defs : 100% terminé"));
         Assert.NotEmpty(Server.Table("hair_styles"));

@@ -549,7 +549,7 @@ namespace Verse
                 GenSpawn.Spawn(corpse, at, map);
             }
             if (Current.Game != null && !Find.WorldPawns.Contains(this)) Find.WorldPawns.PassToWorld(this);
-            Log.Message(LabelShort + " died.");
+            Log.Message(LabelShort + " died" + (exactCulprit == null ? "." : " of " + exactCulprit.def.label + "."));
         }
 
         public override void ExposeData()
