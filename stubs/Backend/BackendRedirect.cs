@@ -53,9 +53,6 @@ public static class BackendRedirect
         }
     }
 
-    /// <summary>Stops redirecting: the prefixes stay registered but create requests for the original URL.</summary>
-    public static void Uninstall() => baseUrl = null;
-
     /// <summary>The URL a request for uri is sent to while installed.</summary>
     public static Uri Rewrite(Uri uri)
     {

@@ -93,8 +93,6 @@ public partial class BackendServer : IDisposable
         }
     }
 
-    public List<string> TableNames() { lock (gate) return tables.Keys.ToList(); }
-
     /// <summary>Inserts one row (JSON object text) as a plain POST would, and answers the stored row.</summary>
     public Dictionary<string, JsonNode> Insert(string table, string rowJson)
     {
@@ -260,9 +258,7 @@ public partial class BackendServer : IDisposable
         if (p.StartsWith("/storage/v1/object/")) return Storage(req, p["/storage/v1/object/".Length..]);
         if (p == "/functions/v1/twitch-auth") return EdgeAuth(req);
         if (p == "/functions/v1/twitch-ebs") return EdgeEbs(req);
-        if (p == "/auth/v1/token") return SupabaseTokenRefresh(req);
         if (p == "/oauth2/authorize") return Authorize(req);
-        if (p == "/oauth2/token") return OAuthToken(req);
         if (p == "/oauth2/validate") return Validate(req);
         if (p.StartsWith("/helix/")) return Helix(req, p["/helix/".Length..].Trim('/'));
         throw new HttpError(404, "no route for " + req.Method + " " + p);

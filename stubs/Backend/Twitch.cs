@@ -1,5 +1,5 @@
 // Stand-in for Twitch (id.twitch.tv OAuth, api.twitch.tv Helix) and the backend's sign-in edge
-// functions (twitch-auth, twitch-ebs, Supabase token refresh); not the real services.
+// functions (twitch-auth, twitch-ebs); not the real services.
 using System.Text.Json.Nodes;
 
 namespace WorldOfRim.Stubs.Backend;
@@ -22,7 +22,7 @@ public class Viewer : TwitchUser
     public string PlanName, GifterId;
 }
 
-/// <summary>Tokens answered by <see cref="BackendServer.IssueTokens"/> and the sign-in function.</summary>
+/// <summary>Tokens answered by the sign-in function.</summary>
 public class TokenSet
 {
     public string AccessToken, RefreshToken, SupabaseToken, SupabaseRefreshToken, UserId;
@@ -30,8 +30,6 @@ public class TokenSet
 
 public partial class BackendServer
 {
-    /// <summary>Scopes granted when none are asked for (the ones the mod asks for).</summary>
-    public static readonly string[] AllScopes = { "moderator:read:followers", "channel:read:subscriptions", "channel:read:vips", "moderation:read" };
     public const int AccessTokenSeconds = 14400;
 
     sealed class Grant
@@ -43,40 +41,12 @@ public partial class BackendServer
 
     readonly List<Viewer> viewers = new();
     readonly Dictionary<string, Grant> codes = new(), accessTokens = new(), refreshTokens = new();
-    readonly Dictionary<string, string> supabaseTokens = new(), supabaseRefresh = new(); // token -> user id
+    readonly Dictionary<string, string> supabaseTokens = new(); // token -> user id
 
     public TwitchUser Streamer { get; private set; } = new() { Id = "100000001", Login = "teststreamer", DisplayName = "TestStreamer", CreatedAt = "2020-01-01T00:00:00Z" };
 
-    /// <summary>Snapshot of the seeded viewers.</summary>
-    public List<Viewer> Viewers { get { lock (gate) return viewers.ToList(); } }
-
-    public void AddViewer(Viewer v) { lock (gate) viewers.Add(v); }
-
     /// <summary>When true, /oauth2/authorize redirects back with error=access_denied.</summary>
     public bool RefuseAuthorization { get; set; }
-
-    /// <summary>User id that /oauth2/authorize signs in; null means the streamer.</summary>
-    public string AuthorizeAs { get; set; }
-
-    /// <summary>A one-time code as /oauth2/authorize would hand out (for tests that skip the browser step).</summary>
-    public string IssueAuthorizationCode(string userId = null, string redirectUri = null)
-    {
-        lock (gate)
-        {
-            string code = Token();
-            codes[code] = new Grant { UserId = userId ?? Streamer.Id, RedirectUri = redirectUri, Scopes = AllScopes, Expires = DateTime.UtcNow.AddMinutes(10) };
-            return code;
-        }
-    }
-
-    /// <summary>Fresh Twitch and Supabase tokens for a user (the streamer by default).</summary>
-    public TokenSet IssueTokens(string userId = null)
-    {
-        lock (gate) return NewTokens(new Grant { UserId = userId ?? Streamer.Id, Scopes = AllScopes });
-    }
-
-    /// <summary>Makes every issued Twitch access token invalid (refresh tokens keep working).</summary>
-    public void RevokeAccessTokens() { lock (gate) accessTokens.Clear(); }
 
     TokenSet NewTokens(Grant from)
     {
@@ -85,7 +55,6 @@ public partial class BackendServer
         accessTokens[t.AccessToken] = g;
         refreshTokens[t.RefreshToken] = g;
         supabaseTokens[t.SupabaseToken] = g.UserId;
-        supabaseRefresh[t.SupabaseRefreshToken] = g.UserId;
         return t;
     }
 
@@ -147,23 +116,6 @@ public partial class BackendServer
         return Json(200, new JsonObject { ["ok"] = true, ["channel_id"] = channel, ["created"] = created });
     }
 
-    /// <summary>Supabase auth refresh: POST /auth/v1/token?grant_type=refresh_token {"refresh_token"}.</summary>
-    Resp SupabaseTokenRefresh(Req req)
-    {
-        RequireMethod(req, "POST");
-        if (req.Q("grant_type") != "refresh_token") throw new HttpError(400, "unsupported grant_type");
-        string rt = (string)BodyObject(req)["refresh_token"];
-        if (rt == null || !supabaseRefresh.Remove(rt, out var userId)) throw new HttpError(400, "Invalid Refresh Token");
-        string access = "sb." + Token(24), refresh = Token(24);
-        supabaseTokens[access] = userId;
-        supabaseRefresh[refresh] = userId;
-        return Json(200, new JsonObject
-        {
-            ["access_token"] = access, ["refresh_token"] = refresh, ["token_type"] = "bearer", ["expires_in"] = 3600,
-            ["user"] = new JsonObject { ["id"] = userId },
-        });
-    }
-
     // ------------------------------------------------------------------ id.twitch.tv
 
     Resp Authorize(Req req)
@@ -180,33 +132,13 @@ public partial class BackendServer
         else
         {
             string code = Token();
-            codes[code] = new Grant { UserId = AuthorizeAs ?? Streamer.Id, ClientId = req.Q("client_id"), RedirectUri = redirect, Scopes = scopes, Expires = DateTime.UtcNow.AddMinutes(10) };
+            codes[code] = new Grant { UserId = Streamer.Id, ClientId = req.Q("client_id"), RedirectUri = redirect, Scopes = scopes, Expires = DateTime.UtcNow.AddMinutes(10) };
             query = "code=" + code + "&scope=" + Uri.EscapeDataString(string.Join(' ', scopes));
         }
         if (state != null) query += "&state=" + Uri.EscapeDataString(state);
         var resp = Empty(302);
         resp.Headers["Location"] = redirect + (redirect.Contains('?') ? "&" : "?") + query;
         return resp;
-    }
-
-    /// <summary>POST form: grant_type=authorization_code&amp;code=.. or grant_type=refresh_token&amp;refresh_token=..</summary>
-    Resp OAuthToken(Req req)
-    {
-        RequireMethod(req, "POST");
-        var form = ParseForm(req.BodyText).Concat(req.Query).ToList();
-        string F(string k) => form.LastOrDefault(p => p.Key == k).Value;
-        TokenSet t = F("grant_type") switch
-        {
-            "authorization_code" => NewTokens(TakeCode(F("code"), F("redirect_uri"))),
-            "refresh_token" => NewTokens(TakeRefresh(F("refresh_token"))),
-            var gt => throw new HttpError(400, "unsupported grant_type '" + gt + "'"),
-        };
-        var g = accessTokens[t.AccessToken];
-        return Json(200, new JsonObject
-        {
-            ["access_token"] = t.AccessToken, ["refresh_token"] = t.RefreshToken, ["expires_in"] = AccessTokenSeconds,
-            ["scope"] = new JsonArray(g.Scopes.Select(s => (JsonNode)s).ToArray()), ["token_type"] = "bearer",
-        });
     }
 
     /// <summary>GET with Authorization: OAuth &lt;token&gt; (or Bearer).</summary>
