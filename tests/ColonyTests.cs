@@ -69,10 +69,12 @@ public class ColonyTests
     }
 
     [Fact]
-    public void TwitchTabFetchesFollowAndSubscriptionAndLabelsAreDrawn()
+    public void TwitchTabFetchesFollowAndSubscriptionAndViewerLabelsAreNameplates()
     {
-        Run("world", "generate", "pawns 1", "start");
-        Pawn pawn = Find.CurrentMap.mapPawns.AllPawns[0];
+        // The first pawns come from the viewer pool, the last are the game's own.
+        Run("world", "generate", "pawns 6", "start");
+        Pawn pawn = Find.CurrentMap.mapPawns.AllPawns.Last(PawnBuilder.IsTwitchPawn);
+        Pawn other = Find.CurrentMap.mapPawns.AllPawns.Last(p => !PawnBuilder.IsTwitchPawn(p));
         TwitchPawnData.Instance.RegisterPawn(pawn, new TwitchInfo { twitchId = "200000004", status = "subscriber" });
         Find.Selector.Select(pawn);
         Run("tabs");
@@ -87,6 +89,13 @@ public class ColonyTests
         Console.SetOut(output);
         try { Run("labels"); }
         finally { Console.SetOut(console); HostInput.Quiet = true; }
-        Assert.Contains("label: " + pawn.LabelShort, output.ToString());
+        // The viewer's label is drawn on a plate bordered in the subscriber colour; the other keeps the game's.
+        Assert.DoesNotContain("label: " + pawn.LabelShort, output.ToString());
+        Assert.Contains("| " + pawn.LabelShort, output.ToString());
+        Assert.Contains("label: " + other.LabelShort, output.ToString());
+        var plate = (UnityEngine.Texture2D)UnityEngine.GUI.lastDrawn;
+        var edge = plate.GetPixel(0, plate.height / 2);
+        var sub = TwitchStatusHelper.ToTabColor(TwitchStatus.Subscriber);
+        Assert.Equal((sub.r, sub.g, sub.b), (edge.r, edge.g, edge.b));
     }
 }

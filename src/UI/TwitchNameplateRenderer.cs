@@ -1,6 +1,8 @@
 /*
- * TryDrawNameplate returns false, so the patch always lets the vanilla label draw. GetPlateTexture
- * builds a rounded-rectangle texture with a soft border and caches it by size and colours.
+ * TryDrawNameplate draws a viewer pawn's label on a plate bordered in its Twitch status colour and
+ * returns true; for any other pawn it returns false and the patch lets the vanilla label draw.
+ * GetPlateTexture builds a rounded-rectangle texture with a soft border and caches it by size and
+ * colours.
  */
 using UnityEngine;
 using Verse;
@@ -12,7 +14,33 @@ namespace WorldOfRim.UI
     {
         public static bool TryDrawNameplate(Verse.Pawn pawn, Vector2 pos, float alpha)
         {
-            return false;
+            if (!PawnBuilder.IsTwitchPawn(pawn)) return false;
+            TwitchInfo info = TwitchPawnData.Instance.GetTwitchInfo(pawn);
+            if (info == null) return false;
+
+            GameFont oldFont = Text.Font;
+            TextAnchor oldAnchor = Text.Anchor;
+            Color oldColor = GUI.color;
+
+            // The plate is the tiny-font label plus a margin, centred on pos.x with its top at pos.y.
+            Text.Font = GameFont.Tiny;
+            string label = pawn.LabelShort;
+            Vector2 size = Text.CalcSize(label);
+            int width = Mathf.RoundToInt(size.x) + 8;
+            int height = Mathf.RoundToInt(size.y) + 2;
+            Color border = TwitchStatusHelper.ToTabColor(TwitchStatusHelper.Parse(info.status));
+            Texture2D plate = GetPlateTexture(width, height, new Color(0f, 0f, 0f, 0.6f), border, 4);
+            Rect rect = new Rect(pos.x - width / 2f, pos.y, width, height);
+
+            GUI.color = new Color(1f, 1f, 1f, alpha);
+            GUI.DrawTexture(rect, plate);
+            Text.Anchor = TextAnchor.MiddleCenter;
+            Widgets.Label(rect, label);
+
+            GUI.color = oldColor;
+            Text.Anchor = oldAnchor;
+            Text.Font = oldFont;
+            return true;
         }
 
         /// <summary>

@@ -67,6 +67,13 @@ namespace UnityEngine
     public static class GUI
     {
         public static Color color = Color.white;
+        /// <summary>The last texture drawn, as it stands on the screen.</summary>
+        public static Texture lastDrawn;
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            lastDrawn = image;
+            Verse.HostInput.Print($"texture {image.width}x{image.height} at ({position.x}, {position.y})");
+        }
     }
 
     public class Object

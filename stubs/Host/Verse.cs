@@ -695,6 +695,9 @@ namespace Verse
     {
         public static GameFont Font = GameFont.Small;
         public static TextAnchor Anchor = TextAnchor.UpperLeft;
+        /// <summary>A fixed character width and line height per font.</summary>
+        public static Vector2 CalcSize(string text) => Font == GameFont.Tiny ? new Vector2(text.Length * 6f, 16f)
+            : Font == GameFont.Small ? new Vector2(text.Length * 7f, 22f) : new Vector2(text.Length * 10f, 30f);
     }
 
     /// <summary>What the host's user does to the drawn UI: buttons clicked by label, checkboxes by
