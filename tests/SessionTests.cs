@@ -1,4 +1,5 @@
 // The jobs, run through the example's own commands over the backend stand-in.
+using System.Reflection;
 using System.Text.Json.Nodes;
 using RimWorld;
 using Verse;
@@ -139,6 +140,25 @@ public class SessionTests
         int posts = Server.Requests().Count(r => r.StartsWith("POST /rest/v1/translations"));
         Run("language English");
         WaitFor(() => Server.Requests().Count(r => r.StartsWith("POST /rest/v1/translations")) > posts);
+    }
+
+    [Fact]
+    public void FailedTextureUploadsGetNoRowsAndLeaveTheModOutdated()
+    {
+        long mod = SupabaseClient.GetOrCreateMod("Retry Mod");
+        var texture = new TextureData { ModId = mod, ModName = "Retry Mod", DefName = "Thing", Category = "Items", PngBytes = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' } };
+        var upload = typeof(WorldOfRim.Extraction.TextureExtractor).GetMethod("UploadInBackground", BindingFlags.NonPublic | BindingFlags.Static);
+        var args = new object[] { new List<TextureData> { texture }, new Dictionary<string, string> { ["Retry Mod"] = "2.0" } };
+        string Version() => Rows("mods", "name", "Retry Mod").Single().GetValueOrDefault("version")?.ToString();
+        Server.Unavailable = "POST /storage/";
+        try { upload.Invoke(null, args); }
+        finally { Server.Unavailable = null; }
+        Assert.Empty(Rows("textures", "mod_id", mod.ToString()));
+        Assert.Null(Version());
+        // The next run uploads what is missing and only then marks the version stored.
+        upload.Invoke(null, args);
+        Assert.Single(Rows("textures", "mod_id", mod.ToString()));
+        Assert.Equal("2.0", Version());
     }
 
     [Fact]

@@ -652,6 +652,9 @@ namespace WorldOfRim.Extraction
                 int lastPct = -1;
                 object storageLock = new object();
                 int storageNextIdx = 0;
+                // Marks, by index in textures[], each file that reached storage; only those get
+                // metadata rows in step 4.
+                bool[] stored = new bool[totalCollected];
                 // Five new textures start five workers; four hundred start sixteen.
                 Thread[] uploadThreads = new Thread[Math.Min(ParallelUploads, toUpload)];
                 for (int t = 0; t < uploadThreads.Length; t++)
@@ -674,7 +677,7 @@ namespace WorldOfRim.Extraction
                             lock (storageLock)
                             {
                                 int processed = storageProcessed; storageProcessed = processed + 1;
-                                if (ok) { int uploaded = storageUploaded; storageUploaded = uploaded + 1; }
+                                if (ok) { int uploaded = storageUploaded; storageUploaded = uploaded + 1; stored[idx] = true; }
                                 int pct = storageProcessed * 100 / toUpload;
                                 // Logs once per new tens step. With toUpload 37, the first
                                 // completion gives pct 2 and 2/10 is not above -1/10 (which is 0,
@@ -695,19 +698,21 @@ namespace WorldOfRim.Extraction
                 // Metadata insertion waits until every worker has finished.
                 foreach (Thread ut in uploadThreads) ut.Join();
 
-                // ── Step 4: Insert metadata into DB for the new textures ──
+                // ── Step 4: Insert metadata into DB for the textures that were stored ──
                 int dbInserted = 0;
-                // For 250 new textures this sends batches of 100, 100 and 50, each taking textures
-                // and paths in newIndices order; a cleared token stops the remaining batches.
-                for (int i = 0; i < toUpload; i += BatchSize)
+                List<int> storedIndices = newIndices.FindAll(idx => stored[idx]);
+                // For 250 stored textures this sends batches of 100, 100 and 50, each taking
+                // textures and paths in newIndices order; a cleared token stops the remaining
+                // batches.
+                for (int i = 0; i < storedIndices.Count; i += BatchSize)
                 {
                     if (string.IsNullOrEmpty(SupabaseClient.SupabaseToken)) break;
-                    int batchSize = Math.Min(BatchSize, toUpload - i);
+                    int batchSize = Math.Min(BatchSize, storedIndices.Count - i);
                     List<TextureData> batch = new List<TextureData>(batchSize);
                     List<string> batchPaths = new List<string>(batchSize);
                     for (int j = 0; j < batchSize; j++)
                     {
-                        int idx = newIndices[i + j];
+                        int idx = storedIndices[i + j];
                         batch.Add(textures[idx]);
                         batchPaths.Add(allPaths[idx]);
                     }
@@ -729,17 +734,22 @@ namespace WorldOfRim.Extraction
                 }
 
                 // ── Step 5: Update mod versions ──
-                foreach (KeyValuePair<string, string> kvp in versionsToUpdate)
+                // Versions are patched only when every new texture was stored and has its row, so
+                // a failed upload or insert, a stop on a cleared token or an exception earlier in
+                // this method leaves the old version stored and the mod outdated on the next run,
+                // which then uploads what is still missing.
+                bool complete = storageUploaded == toUpload && dbInserted == toUpload;
+                if (complete)
                 {
-                    // Versions are patched only after storage and metadata, so an exception
-                    // earlier in this method skips the patch, leaving the old version stored and
-                    // the mod outdated on the next run.
-                    string modUrl = SupabaseClient.SupabaseUrl + "/rest/v1/mods?name=eq." + Uri.EscapeDataString(kvp.Key);
-                    SupabaseClient.Patch(modUrl, "{\"version\":\"" + SupabaseClient.EscapeJsonPublic(kvp.Value) + "\"}", false);
+                    foreach (KeyValuePair<string, string> kvp in versionsToUpdate)
+                    {
+                        string modUrl = SupabaseClient.SupabaseUrl + "/rest/v1/mods?name=eq." + Uri.EscapeDataString(kvp.Key);
+                        SupabaseClient.Patch(modUrl, "{\"version\":\"" + SupabaseClient.EscapeJsonPublic(kvp.Value) + "\"}", false);
+                    }
                 }
 
                 // The final totals are copied into locals for the deferred summary message.
-                int _finalStorage = storageUploaded, _finalDb = dbInserted, _skipped = skipped, _modsUpdated = versionsToUpdate.Count;
+                int _finalStorage = storageUploaded, _finalDb = dbInserted, _skipped = skipped, _modsUpdated = complete ? versionsToUpdate.Count : 0;
                 LongEventHandler.ExecuteWhenFinished(delegate
                 {
                     Log.Message("[WorldOfRim] Textures : 100% terminé — " + _finalStorage + " storage, " + _finalDb + " DB, " + _skipped + " skippées. " + _modsUpdated + " versions mises à jour.");

@@ -30,6 +30,9 @@ public partial class BackendServer : IDisposable
     public int Port { get; }
     public string BaseUrl => "http://127.0.0.1:" + Port + "/";
 
+    /// <summary>Requests whose "METHOD /path" starts with this answer 503, as an outage would (for tests).</summary>
+    public string Unavailable { get; set; }
+
     /// <summary>
     /// seedPath null loads <see cref="DefaultSeedPath"/> when that file exists; an empty string
     /// starts with no streamer, no viewers and no rows.
@@ -198,8 +201,9 @@ public partial class BackendServer : IDisposable
             var req = ReadRequest(ctx.Request);
             lock (gate)
             {
-                requestLog.Add(req.Method + " " + req.Path + (req.RawQuery.Length > 0 ? "?" + req.RawQuery : ""));
-                resp = Route(req);
+                string line = req.Method + " " + req.Path + (req.RawQuery.Length > 0 ? "?" + req.RawQuery : "");
+                requestLog.Add(line);
+                resp = Unavailable != null && line.StartsWith(Unavailable) ? Json(503, new JsonObject { ["message"] = "unavailable" }) : Route(req);
             }
         }
         catch (HttpError e) { resp = Json(e.Status, new JsonObject { ["message"] = e.Message }); }
