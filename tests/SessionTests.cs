@@ -46,6 +46,22 @@ public class SessionTests
         TwitchAuth.RestoreFromSettings();
         WaitFor(() => Logged("restored session as TestStreamer"));
         Assert.True(TwitchAuth.IsAuthenticated);
+
+        // A start that cannot reach the backend keeps the saved session for the next start.
+        static int Count(string part) { lock (Log.Lines) return Log.Lines.Count(l => l.Contains(part)); }
+        int failed = Count("Twitch: refresh failed"), restored = Count("restored session as TestStreamer");
+        typeof(TwitchAuth).GetField("_tokenValidUntil", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+        BackendRedirect.Install("http://127.0.0.1:" + BackendServer.FreePort());
+        try
+        {
+            TwitchAuth.RestoreFromSettings();
+            WaitFor(() => Count("Twitch: refresh failed") > failed);
+        }
+        finally { BackendRedirect.Install(Server.BaseUrl); }
+        Assert.NotEmpty(Main.Settings.twitchRefreshToken);
+        TwitchAuth.RestoreFromSettings();
+        WaitFor(() => Count("restored session as TestStreamer") > restored);
+        Assert.True(TwitchAuth.IsAuthenticated);
     }
 
     [Fact]

@@ -96,7 +96,9 @@ namespace WorldOfRim.Infrastructure
                             SupabaseToken = null;
                             SupabaseClient.SupabaseToken = null;
                             SupabaseClient.SupabaseRefreshToken = null;
-                            ClearSavedTokens();
+                            // The saved tokens are wiped only when the backend refused the
+                            // refresh; when it could not be reached they stay for the next start.
+                            if (!_edgeUnreachable) ClearSavedTokens();
                             LongEventHandler.ExecuteWhenFinished(() =>
                                 Log.Warning("[WorldOfRim] Twitch: refresh failed. Please reconnect in mod settings."));
                         }
@@ -505,20 +507,30 @@ namespace WorldOfRim.Infrastructure
         // Edge Function HTTP caller
         // ---------------------------------------------------------------
 
+        /// <summary>
+        /// Set by the last PostToEdgeFunction call when it got no answer, or a server error, from
+        /// the backend, as opposed to an answer that refused the request.
+        /// </summary>
+        private static bool _edgeUnreachable;
+
         static string PostToEdgeFunction(string jsonBody)
         {
+            _edgeUnreachable = true;
             try
             {
                 using (var client = new WebClient())
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json";
                     client.Encoding = Encoding.UTF8;
-                    return client.UploadString(EdgeFunctionUrl, "POST", jsonBody);
+                    string result = client.UploadString(EdgeFunctionUrl, "POST", jsonBody);
+                    _edgeUnreachable = false;
+                    return result;
                 }
             }
             catch (WebException webEx)
             {
                 var response = webEx.Response as HttpWebResponse;
+                _edgeUnreachable = response == null || (int)response.StatusCode >= 500;
                 if (response != null)
                 {
                     using (var stream = new StreamReader(response.GetResponseStream()))
