@@ -208,6 +208,8 @@ public class SessionTests
         Run("world");
         var page = Find.WindowStack.Windows.OfType<Page_CreateWorldParams>().Single();
         Assert.Contains(page.Factions, d => d.fixedName == "Mod Wardens");
+        // The game's own configurable factions stay beside the pool's.
+        Assert.Contains(FactionGenerator.ConfigurableFactions, d => d.defName == "OutlanderCivil" && d.fixedName == null);
         Run("generate");
         var wardens = Find.FactionManager.AllFactionsListForReading.Single(f => f.Name == "Mod Wardens");
         var hands = Find.FactionManager.AllFactionsListForReading.Single(f => f.Name == "Green Hands");

@@ -1,7 +1,7 @@
 /*
  * Two Harmony postfixes feed faction data from WorldFactionPool into world generation.
- * ConfigurableFactionsPatch replaces the configurable faction list with clones built from pool
- * entries. It also records each cloned entry in FactionScreenPatch.CloneToEntry, keyed by name.
+ * ConfigurableFactionsPatch adds clones built from pool entries to the configurable faction list.
+ * It also records each cloned entry in FactionScreenPatch.CloneToEntry, keyed by name.
  * After generation, FactionGeneratorPatch looks up each generated non-player faction in that map
  * by its Name, sets its colour and builds its leader from the matching WorldPawnPool entry. It
  * then writes pool relations onto both directions of each faction pair. The second patch does
@@ -70,9 +70,10 @@ namespace WorldOfRim.Patches
                         injected.Add(cloned);
                     }
                 }
-                // The result holds only the clones, so if no entry produced a clone the result
-                // becomes an empty list.
-                __result = injected;
+                // The clones follow the original factions, which stay in the result.
+                List<FactionDef> combined = new List<FactionDef>(__result);
+                combined.AddRange(injected);
+                __result = combined;
             }
             catch (System.Exception e)
             {
