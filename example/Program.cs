@@ -101,7 +101,7 @@ quit";
                 ListPawns(StartingPawnUtility.StartingAndOptionalPawns);
                 break;
             case "randomize":
-                StartingPawnUtility.StartingAndOptionalPawns[n] = StartingPawnUtility.RandomizeInPlace(StartingPawnUtility.StartingAndOptionalPawns[n]);
+                StartingPawnUtility.RandomizeInPlace(StartingPawnUtility.StartingAndOptionalPawns[n]);
                 ListPawns(StartingPawnUtility.StartingAndOptionalPawns);
                 break;
             case "start":

@@ -86,7 +86,10 @@ public class SessionTests
     public void PoolLoadsFromTheBackendAndStartingPawnsComeFromIt()
     {
         Assert.Contains(WorldPawnPool.AllPawns, e => e.twitchId == "200000001" && e.pawnConfigJson.Contains("Gun_Autopistol"));
-        Run("world", "generate", "pawns 2", "randomize 1");
+        Run("world", "generate", "pawns 2");
+        Pawn before = StartingPawnUtility.StartingAndOptionalPawns[1];
+        Run("randomize 1");
+        Assert.NotSame(before, StartingPawnUtility.StartingAndOptionalPawns[1]);
         var names = WorldPawnPool.AllPawns.Select(e => e.twitchName).ToList();
         foreach (var p in StartingPawnUtility.StartingAndOptionalPawns)
             Assert.Contains(((NameTriple)p.Name).Last, names);

@@ -100,8 +100,8 @@ namespace WorldOfRim.Patches
     public static class RandomizeFromPoolPatch
     {
         /// <summary>
-        /// The pawn p being replaced is not used. The result is a new pawn built from a random
-        /// non-celebrity entry, and usedTwitchIds is neither read nor updated here.
+        /// The result is a new pawn built from a random non-celebrity entry, which takes p's place
+        /// in the starting pawn list; usedTwitchIds is neither read nor updated here.
         /// </summary>
         [HarmonyPrefix]
         public static bool Prefix(Pawn p, ref Pawn __result)
@@ -126,6 +126,8 @@ namespace WorldOfRim.Patches
                 Pawn spawned = PawnBuilder.Build(entry.pawnConfigJson, entry.twitchName, entry.twitchId, null, PawnBuildContext.PreGame);
                 if (spawned == null) return true;
 
+                int index = StartingPawnUtility.StartingAndOptionalPawns.IndexOf(p);
+                if (index >= 0) StartingPawnUtility.StartingAndOptionalPawns[index] = spawned;
                 __result = spawned;
                 Log.Message($"[WorldOfRim] Randomized to: {entry.twitchName}");
                 return false;
