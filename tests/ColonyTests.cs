@@ -2,6 +2,7 @@
 using RimWorld;
 using Verse;
 using WorldOfRim.Example;
+using WorldOfRim.Infrastructure;
 using WorldOfRim.Pawns;
 using Xunit;
 using static WorldOfRim.Tests.Session;
@@ -57,11 +58,13 @@ public class ColonyTests
         const string daveRequest = "5f1d2c3b-4a59-4e68-8d7c-0b1a2c3d4e5f";
         Viewer("200000004").Kill(null);
         WaitFor(() => { Run("tick 60"); return Status(daveRequest) == "dead"; });
-        string resurrect = HostStart.Server.Insert("pawn_requests", "{\"channel_id\":\"100000001\",\"twitch_id\":\"200000004\",\"viewer_name\":\"SubDave\",\"spawn_type\":\"resurrect\",\"status\":\"waiting-resurrect\"}")["id"].ToString();
-        WaitFor(() => { Run("tick 60"); return Status(resurrect) == "resurrected"; });
+        SupabaseClient.Patch(SupabaseClient.SupabaseUrl + "/rest/v1/pawn_requests?id=eq." + daveRequest, "{\"status\":\"waiting-resurrect\"}", false);
+        WaitFor(() => { Run("tick 60"); return Status(daveRequest) == "resurrected"; });
         Assert.False(Viewer("200000004").Dead);
 
         // A raid arrives in a hostile faction, not in the colony; a stranger in black arrives in black.
+        // An older pending row that can't be read holds neither back.
+        HostStart.Server.Insert("pawn_requests", "{\"channel_id\":\"100000001\",\"twitch_id\":\"200000007\",\"status\":\"pending\"}");
         string raid = Request("200000009", "raid_edge_walk"), stranger = Request("200000008", "stranger_in_black");
         WaitFor(() => { Run("tick 60"); return Status(raid) == "spawned" && Status(stranger) == "spawned"; });
         Assert.True(Viewer("200000009").Faction.HostileTo(Faction.OfPlayer));

@@ -269,9 +269,14 @@ namespace WorldOfRim.Pawns
                     // The query asks only for the oldest pending row (limit=1), so at most one new
                     // request reaches the spawn queue per interval. For example, four pending rows
                     // need at least four intervals, which is 1200 ticks.
+                    // Rows already taken this session are left out, so one that stays pending
+                    // (no pawn_config, or a status patch that failed) does not hold back the rest.
+                    string handled;
+                    lock (handledRequestIds) handled = string.Join(",", handledRequestIds);
                     string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                         $"?channel_id=eq.{Uri.EscapeDataString(channelId)}" +
-                        $"&status=eq.pending&order=created_at.asc&limit=1";
+                        $"&status=eq.pending&order=created_at.asc&limit=1" +
+                        (handled.Length > 0 ? "&id=not.in.(" + Uri.EscapeDataString(handled) + ")" : "");
                     string json = SupabaseClient.Get(url, useServiceKey: false);
 
                     // The check for an "id" key quickly rejects responses that hold no row before
@@ -295,7 +300,7 @@ namespace WorldOfRim.Pawns
                         // The set remembers every id taken during this session. If the status
                         // patch from an earlier round has not reached the server yet, the same row
                         // still reads as pending and is skipped here rather than spawned twice.
-                        // The lock is needed because the resurrection thread uses the same set.
+                        // The set is locked on itself wherever it is read or written.
                         if (handledRequestIds.Contains(requestId)) { polling = false; return; }
                         handledRequestIds.Add(requestId);
                     }
@@ -552,11 +557,13 @@ namespace WorldOfRim.Pawns
                     string reqId = JsonParser.ExtractString(firstObj, "id");
                     if (reqId == null) return;
                     // The id is marked as handled before the pawn is looked up, so a row whose
-                    // pawn cannot be found is not tried again during this session.
-                    lock (handledRequestIds)
+                    // pawn cannot be found is not tried again during this session. The set is
+                    // apart from the spawn poll's, since a spawned row is set to waiting-resurrect
+                    // after its pawn died.
+                    lock (handledResurrectIds)
                     {
-                        if (handledRequestIds.Contains(reqId)) return;
-                        handledRequestIds.Add(reqId);
+                        if (handledResurrectIds.Contains(reqId)) return;
+                        handledResurrectIds.Add(reqId);
                     }
                     string twitchId = JsonParser.ExtractString(firstObj, "twitch_id");
                     if (reqId == null || twitchId == null) return;
@@ -592,6 +599,8 @@ namespace WorldOfRim.Pawns
                                 {
                                     string patchUrl = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests?id=eq.{Uri.EscapeDataString(reqId)}";
                                     SupabaseClient.Patch(patchUrl, "{\"status\":\"resurrected\"}", useServiceKey: false);
+                                    // The row can be marked dead and waiting-resurrect again.
+                                    lock (handledResurrectIds) handledResurrectIds.Remove(reqId);
                                 }
                                 catch (Exception ex) { Verse.Log.Warning("[WorldOfRim] Failed to update resurrect status: " + ex.Message); }
                             }).Start();
@@ -687,8 +696,8 @@ namespace WorldOfRim.Pawns
             Pawn pawn = PawnBuilder.Build(req.pawnConfigJson, req.pawnName, req.twitchId, faction, PawnBuildContext.InGame);
             if (pawn == null)
             {
-                Verse.Log.Warning("[WorldOfRim] SpawnPawn: PawnBuilder.Build returned null for " + req.pawnName);
-                return;
+                // Thrown so the caller marks the request rejected rather than spawned.
+                throw new Exception("PawnBuilder.Build returned null for " + req.pawnName);
             }
 
             // The nickname used in letters comes from pawn_config and falls back to the request
@@ -1208,10 +1217,12 @@ namespace WorldOfRim.Pawns
         private readonly Queue<SpawnRequest> spawnQueue = new Queue<SpawnRequest>();
         private readonly object queueLock = new object();
         /// <summary>
-        /// handledRequestIds holds request ids already taken by either poll during this session,
-        /// and it is locked on itself.
+        /// handledRequestIds holds request ids already taken by the request poll during this
+        /// session, handledResurrectIds those taken by the resurrection poll; each is locked on
+        /// itself.
         /// </summary>
         private readonly HashSet<string> handledRequestIds = new HashSet<string>();
+        private readonly HashSet<string> handledResurrectIds = new HashSet<string>();
 
         /// <summary>
         /// deferredSpawns is filled by SpawnPawn and drained by ProcessDeferredSpawns, both on the
