@@ -28,8 +28,7 @@ public class ColonyTests
         Assert.True(HostStart.Server.Table("pawn_pool").Count > 2);
 
         // The pending drop-pod request arrives, is reported spawned and recorded in the pool.
-        WaitFor(() => Logged("Pawn request received: SubDave"));
-        Run("tick 60");
+        WaitFor(() => { Run("tick 1"); return Logged("Pawn 'SubDave' spawned via DropPod"); });
         Pawn dave = Viewer("200000004");
         Assert.Equal("Sub", ((NameTriple)dave.Name).First);
         WaitFor(() => Status("5f1d2c3b-4a59-4e68-8d7c-0b1a2c3d4e5f") == "spawned");
