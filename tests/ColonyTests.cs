@@ -54,12 +54,17 @@ public class ColonyTests
         var replacement = Find.CurrentMap.mapPawns.AllPawns.Last();
         Assert.All(gear, g => Assert.Contains(replacement.apparel.WornApparel, a => a.def == g));
         // A viewer's death is reported; a resurrection bought for it brings the pawn back.
+        // Another pawn of the same viewer stays registered; the death is still reported once.
         const string daveRequest = "5f1d2c3b-4a59-4e68-8d7c-0b1a2c3d4e5f";
+        TwitchPawnData.Instance.TryGetInfo(dave, out var daveInfo);
+        TwitchPawnData.Instance.RegisterPawn(frank, new TwitchInfo { twitchId = "200000004" });
+        TwitchPawnData.Instance.RegisterPawn(dave, daveInfo);
         Viewer("200000004").Kill(null);
         WaitFor(() => { Run("tick 60"); return Status(daveRequest) == "dead"; });
         SupabaseClient.Patch(SupabaseClient.SupabaseUrl + "/rest/v1/pawn_requests?id=eq." + daveRequest, "{\"status\":\"waiting-resurrect\"}", false);
         WaitFor(() => { Run("tick 60"); return Status(daveRequest) == "resurrected"; });
         Assert.False(Viewer("200000004").Dead);
+        Assert.DoesNotContain(HostStart.Server.Table("pawn_requests"), r => r["twitch_id"]?.ToString() == "200000004" && r["status"]?.ToString() == "dead");
 
         // A raid arrives in a hostile faction, not in the colony; a stranger in black arrives in black.
         // An older pending row that can't be read holds neither back.

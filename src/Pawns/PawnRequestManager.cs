@@ -422,9 +422,10 @@ namespace WorldOfRim.Pawns
 
                 // The pawn is looked up by twitch id rather than by the registry key. A pawn that
                 // is not found, or that is alive, is left unmarked and checked again on the next
-                // scan.
+                // scan; one that belongs to another entry of the same viewer is reported by that
+                // entry alone.
                 var pawn = TwitchPawnData.Instance.FindPawnByTwitchId(info.twitchId);
-                if (pawn == null || !pawn.Dead) continue;
+                if (pawn == null || !pawn.Dead || pawn.thingIDNumber != thingId) continue;
 
                 reportedDeadPawns.Add(thingId);
                 // Nick and Last come from the NameTriple that SpawnPawn sets (nickname and request
@@ -513,17 +514,16 @@ namespace WorldOfRim.Pawns
         /// </summary>
         public void ClearDeadReport(string twitchId)
         {
-            // The method finds the first registered entry with this twitch id and removes that
-            // entry's key from reportedDeadPawns. It does nothing when the id is empty or no
-            // registry instance exists.
+            // The method finds the first registered entry with this twitch id whose death was
+            // reported and removes that entry's key from reportedDeadPawns. It does nothing when
+            // the id is empty or no registry instance exists.
             if (string.IsNullOrEmpty(twitchId)) return;
             if (TwitchPawnData.Instance != null)
             {
                 foreach (var kvp in TwitchPawnData.Instance.GetAllRegistered())
                 {
-                    if (kvp.Value.twitchId == twitchId)
+                    if (kvp.Value.twitchId == twitchId && reportedDeadPawns.Remove(kvp.Key))
                     {
-                        reportedDeadPawns.Remove(kvp.Key);
                         Verse.Log.Message($"[WorldOfRim] Cleared dead report for thingId={kvp.Key} twitchId={twitchId}");
                         break;
                     }
