@@ -82,10 +82,23 @@ public class ColonyTests
         Run("world", "generate", "pawns 6", "start");
         Pawn pawn = Find.CurrentMap.mapPawns.AllPawns.Last(PawnBuilder.IsTwitchPawn);
         Pawn other = Find.CurrentMap.mapPawns.AllPawns.Last(p => !PawnBuilder.IsTwitchPawn(p));
-        TwitchPawnData.Instance.RegisterPawn(pawn, new TwitchInfo { twitchId = "200000004", status = "subscriber" });
+        TwitchPawnData.Instance.RegisterPawn(pawn, new TwitchInfo { twitchId = "200000004", status = "subscriber", subMonths = 5 });
         Find.Selector.Select(pawn);
-        Run("tabs");
         TwitchPawnData.Instance.TryGetInfo(pawn, out var info);
+        // A failed request changes nothing, and a later draw tries again.
+        static int Count(string part) { lock (Log.Lines) return Log.Lines.Count(l => l.Contains(part)); }
+        int fetches = Count("TwitchTab fetch");
+        HostStart.Server.Unavailable = "GET /helix/subscriptions?broadcaster_id=100000001&user_id=";
+        try { Run("tabs"); WaitFor(() => Count("TwitchTab fetch") > fetches); }
+        finally { HostStart.Server.Unavailable = null; }
+        Assert.Equal(("subscriber", 5, false), (info.status, info.subMonths, info.followLoaded));
+        // The details are applied on the game's thread, between frames.
+        static int Subs() => HostStart.Server.Requests().Count(r => r.Contains("subscriptions?broadcaster_id=100000001&user_id=200000004"));
+        int subs = Subs();
+        Run("tabs");
+        Assert.True(SpinWait.SpinUntil(() => Subs() > subs, 5000));
+        Thread.Sleep(200);
+        Assert.False(info.followLoaded);
         WaitFor(() => { Run("tabs"); return info.followLoaded; });
         Assert.True(info.followMonths > 12);
         Assert.True(info.subMonths >= 1);

@@ -2,7 +2,7 @@
  * An inspector tab for pawns that TwitchPawnData links to a viewer shows status, Twitch ID, sub
  * and follow durations, timeouts and bans. When the streamer is authenticated, the first draw
  * starts a background thread that queries the Twitch Helix follower and subscription endpoints.
- * The results are queued back through LongEventHandler.ExecuteWhenFinished to update the shared
+ * The results are queued back to the game's thread as a long event to update the shared
  * TwitchInfo. The static fetching set holds ids with a request in flight, which blocks repeat
  * requests and drives the "Syncing..." line.
  */
@@ -180,9 +180,14 @@ namespace WorldOfRim.UI
                         }
                     }
 
-                    // The results are applied through ExecuteWhenFinished, not written from the
-                    // worker thread.
-                    LongEventHandler.ExecuteWhenFinished(() =>
+                    // A failed request goes to the error path below, so nothing is changed and
+                    // a later draw retries.
+                    if (followJson == null || subJson == null)
+                        throw new Exception("Twitch API request failed");
+
+                    // The results are applied by a long event on the game's thread, not written
+                    // from the worker thread.
+                    LongEventHandler.QueueLongEvent(() =>
                     {
                         if (followedAt != null)
                             info.followMonths = JsonParser.CalculateMonthsSince(followedAt);
@@ -212,16 +217,16 @@ namespace WorldOfRim.UI
 
                         fetching.Remove(twitchId);
                         Log.Message("[WorldOfRim] TwitchTab fetched for " + twitchId + ": follow=" + isFollower + " (" + info.followMonths + "mo), sub=" + isSub);
-                    });
+                    }, "WorldOfRim_FetchingTwitchDetails", false, null, true, false);
                 }
                 catch (Exception e)
                 {
                     // The error path still removes the id, which lets a later draw retry.
-                    LongEventHandler.ExecuteWhenFinished(() =>
+                    LongEventHandler.QueueLongEvent(() =>
                     {
                         fetching.Remove(twitchId);
                         Log.Warning("[WorldOfRim] TwitchTab fetch error for " + twitchId + ": " + e.Message);
-                    });
+                    }, "WorldOfRim_FetchingTwitchDetails", false, null, true, false);
                 }
             }).Start();
         }

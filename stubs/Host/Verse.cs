@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Xml.Linq;
 using RimWorld;
 using RimWorld.Planet;
@@ -279,19 +280,27 @@ namespace Verse
     public static class LongEventHandler
     {
         private static readonly Queue<Action> queue = new Queue<Action>();
+        private static int longEvents; // queued or running
 
         public static void QueueLongEvent(Action action, string textKey, bool doAsynchronously, Action<Exception> exceptionHandler,
             bool showExtraUIInfo = true, bool forceHideUI = false, Action callback = null)
         {
+            Interlocked.Increment(ref longEvents);
             Enqueue(() =>
             {
                 Log.Message("Long event: " + textKey.Translate());
                 try { action(); callback?.Invoke(); }
                 catch (Exception e) { if (exceptionHandler != null) exceptionHandler(e); else Log.Error(e.ToString()); }
+                finally { Interlocked.Decrement(ref longEvents); }
             });
         }
 
-        public static void ExecuteWhenFinished(Action action) => Enqueue(action);
+        /// <summary>Runs the action at once, on the calling thread, when no long event is queued or running; else after them.</summary>
+        public static void ExecuteWhenFinished(Action action)
+        {
+            if (Volatile.Read(ref longEvents) == 0) action();
+            else Enqueue(action);
+        }
 
         private static void Enqueue(Action a) { lock (queue) queue.Enqueue(a); }
 
