@@ -26,6 +26,13 @@ public class ColonyTests
         WaitFor(() => Logged("Generated 1 pawns for Twitch viewers") && Logged("Pawn pool refilled"));
         Assert.Single(HostStart.Server.Table("world_pawns"), r => r["twitch_id"].ToString() == "200000006");
         Assert.True(HostStart.Server.Table("pawn_pool").Count > 2);
+        // When the stored characters can't be read, none is overwritten.
+        string Stored() => HostStart.Server.Table("world_pawns").Single(r => r["twitch_id"].ToString() == "200000001")["pawn_config"].ToJsonString();
+        string alice = Stored();
+        HostStart.Server.Unavailable = "GET /rest/v1/world_pawns";
+        try { TwitchPawnGenerator.FetchAndGeneratePawns(); WaitFor(() => !TwitchPawnGenerator.Generating); }
+        finally { HostStart.Server.Unavailable = null; }
+        Assert.Equal(alice, Stored());
 
         // The pending drop-pod request arrives, is reported spawned and recorded in the pool.
         WaitFor(() => { Run("tick 1"); return Logged("Pawn 'SubDave' spawned via DropPod"); });

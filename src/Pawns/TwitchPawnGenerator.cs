@@ -101,6 +101,14 @@ namespace WorldOfRim.Pawns
                     // Stored ids are read first so that viewers already in world_pawns are skipped
                     // below.
                     HashSet<string> existingIds = FetchExistingTwitchIds();
+                    if (existingIds == null)
+                    {
+                        // Without the stored ids every viewer would count as new and overwrite
+                        // their stored pawn, so nothing is generated this time.
+                        Log.Warning("[WorldOfRim] Could not read world_pawns: " + SupabaseClient.LastError);
+                        _generating = false;
+                        return;
+                    }
                     Log.Message($"[WorldOfRim] {existingIds.Count} pawns already in world_pawns.");
 
                     List<TwitchViewer> viewers = new List<TwitchViewer>();
@@ -152,15 +160,16 @@ namespace WorldOfRim.Pawns
 
         /// <summary>
         /// Collects every twitch_id in world_pawns by searching the raw response text for the key
-        /// pattern rather than parsing it. A null or "[]" response gives an empty set, so every
-        /// fetched viewer counts as new.
+        /// pattern rather than parsing it. A "[]" response gives an empty set, so every fetched
+        /// viewer counts as new; a failed request gives null.
         /// </summary>
         private static HashSet<string> FetchExistingTwitchIds()
         {
             HashSet<string> ids = new HashSet<string>();
             string json = SupabaseClient.Get(
                 "https://pawn-db.example/rest/v1/world_pawns?select=twitch_id", false);
-            if (json == null || json == "[]")
+            if (json == null) return null;
+            if (json == "[]")
                 return ids;
 
             int pos = 0;
