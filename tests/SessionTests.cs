@@ -139,6 +139,11 @@ public class SessionTests
             Assert.True(data.TryGetInfo(pawn, out var info));
             Assert.Equal(status, info.status);
         }
+        // A viewer's earlier pawn leaving the registry does not take the later one's link with it.
+        Pawn earlier = data.FindPawnByTwitchId("900000001"), later = data.FindPawnByTwitchId("900000002");
+        data.RegisterPawn(later, new TwitchInfo { twitchId = "900000001" });
+        data.UnregisterPawn(earlier);
+        Assert.Same(later, data.FindPawnByTwitchId("900000001"));
     }
 
     [Fact]

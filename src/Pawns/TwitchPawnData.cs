@@ -44,15 +44,16 @@ namespace WorldOfRim.Pawns
         }
 
         /// <summary>
-        /// Removes the reverse entry using the id stored in the registered info, then the pawn
-        /// entry. Pawns that were never registered are ignored.
+        /// Removes the reverse entry using the id stored in the registered info, when it still
+        /// points to this pawn, then the pawn entry. Pawns that were never registered are ignored.
         /// </summary>
         public void UnregisterPawn(Pawn pawn)
         {
             if (pawn == null) return;
             if (registry.TryGetValue(pawn.thingIDNumber, out TwitchInfo info))
             {
-                if (!string.IsNullOrEmpty(info.twitchId))
+                if (!string.IsNullOrEmpty(info.twitchId)
+                    && twitchIdToThingId.TryGetValue(info.twitchId, out int mapped) && mapped == pawn.thingIDNumber)
                 {
                     twitchIdToThingId.Remove(info.twitchId);
                 }
