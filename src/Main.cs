@@ -371,7 +371,8 @@ namespace WorldOfRim
         // Called every frame while settings are open — debounces saves
         public static void TickSave()
         {
-            if (!_configDirty) return;
+            // No save while a fetch is refilling the config it would send.
+            if (!_configDirty || _configLoading) return;
             _saveTimer++;
             if (_saveTimer < 60) return; // ~1 second debounce
             // Flag and counter are cleared before the save, so an edit made during the request

@@ -466,7 +466,7 @@ namespace WorldOfRim.Pawns
 
                             if (defStr == null) continue;
                             var apDef = DefDatabase<ThingDef>.GetNamedSilentFail(defStr);
-                            if (apDef == null) continue;
+                            if (apDef == null || !apDef.IsApparel) continue;
 
                             ThingDef stuffDef = null;
                             // An unknown stuff name falls through to DefaultStuffFor, as does a

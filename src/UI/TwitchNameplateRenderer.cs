@@ -51,7 +51,7 @@ namespace WorldOfRim.UI
 
         private static Texture2D GetPlateTexture(int width, int height, Color bgColor, Color borderColor, int radius)
         {
-            string key = string.Format("{0}_{1}_{2}_{3}", width, height, bgColor, borderColor);
+            string key = string.Format("{0}_{1}_{2}_{3}_{4}", width, height, bgColor, borderColor, radius);
             Texture2D cached;
             if (plateCache.TryGetValue(key, out cached)) return cached;
 
