@@ -269,14 +269,15 @@ namespace WorldOfRim.Pawns
                     // The query asks only for the oldest pending row (limit=1), so at most one new
                     // request reaches the spawn queue per interval. For example, four pending rows
                     // need at least four intervals, which is 1200 ticks.
-                    // Rows already taken this session are left out, so one that stays pending
-                    // (no pawn_config, or a status patch that failed) does not hold back the rest.
-                    string handled;
-                    lock (handledRequestIds) handled = string.Join(",", handledRequestIds);
+                    // Taken rows that were read as pending again are left out, so one that stays
+                    // pending (no pawn_config, or a status patch that failed) does not hold back
+                    // the rows behind it.
+                    string stalled;
+                    lock (handledRequestIds) stalled = string.Join(",", stalledRequestIds);
                     string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                         $"?channel_id=eq.{Uri.EscapeDataString(channelId)}" +
                         $"&status=eq.pending&order=created_at.asc&limit=1" +
-                        (handled.Length > 0 ? "&id=not.in.(" + Uri.EscapeDataString(handled) + ")" : "");
+                        (stalled.Length > 0 ? "&id=not.in.(" + Uri.EscapeDataString(stalled) + ")" : "");
                     string json = SupabaseClient.Get(url, useServiceKey: false);
 
                     // The check for an "id" key quickly rejects responses that hold no row before
@@ -300,8 +301,8 @@ namespace WorldOfRim.Pawns
                         // The set remembers every id taken during this session. If the status
                         // patch from an earlier round has not reached the server yet, the same row
                         // still reads as pending and is skipped here rather than spawned twice.
-                        // The set is locked on itself wherever it is read or written.
-                        if (handledRequestIds.Contains(requestId)) { polling = false; return; }
+                        // Such a row is also left out of later polls.
+                        if (handledRequestIds.Contains(requestId)) { stalledRequestIds.Add(requestId); polling = false; return; }
                         handledRequestIds.Add(requestId);
                     }
 
@@ -1218,10 +1219,12 @@ namespace WorldOfRim.Pawns
         private readonly object queueLock = new object();
         /// <summary>
         /// handledRequestIds holds request ids already taken by the request poll during this
-        /// session, handledResurrectIds those taken by the resurrection poll; each is locked on
-        /// itself.
+        /// session, and stalledRequestIds those of them that a later poll read as pending again;
+        /// both are locked on handledRequestIds. handledResurrectIds holds those taken by the
+        /// resurrection poll and is locked on itself.
         /// </summary>
         private readonly HashSet<string> handledRequestIds = new HashSet<string>();
+        private readonly HashSet<string> stalledRequestIds = new HashSet<string>();
         private readonly HashSet<string> handledResurrectIds = new HashSet<string>();
 
         /// <summary>
