@@ -93,7 +93,6 @@ public class ColonyTests
         Find.Selector.Select(pawn);
         TwitchPawnData.Instance.TryGetInfo(pawn, out var info);
         // A failed request changes nothing, and a later draw tries again.
-        static int Count(string part) { lock (Log.Lines) return Log.Lines.Count(l => l.Contains(part)); }
         int fetches = Count("TwitchTab fetch");
         HostStart.Server.Unavailable = "GET /helix/subscriptions?broadcaster_id=100000001&user_id=";
         try { Run("tabs"); WaitFor(() => Count("TwitchTab fetch") > fetches); }

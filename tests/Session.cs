@@ -34,9 +34,12 @@ public class Session
         foreach (var c in commands) Commands.Run(c);
     }
 
-    public static bool Logged(string part)
+    public static bool Logged(string part) => Count(part) > 0;
+
+    /// <summary>How many log lines so far contain part.</summary>
+    public static int Count(string part)
     {
-        lock (Log.Lines) return Log.Lines.Any(l => l.Contains(part));
+        lock (Log.Lines) return Log.Lines.Count(l => l.Contains(part));
     }
 
     /// <summary>Pumps queued events until the condition holds; fails after 15 seconds.</summary>

@@ -48,7 +48,6 @@ public class SessionTests
         Assert.True(TwitchAuth.IsAuthenticated);
 
         // A start that cannot reach the backend keeps the saved session for the next start.
-        static int Count(string part) { lock (Log.Lines) return Log.Lines.Count(l => l.Contains(part)); }
         int failed = Count("Twitch: refresh failed"), restored = Count("restored session as TestStreamer");
         typeof(TwitchAuth).GetField("_tokenValidUntil", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
         BackendRedirect.Install("http://127.0.0.1:" + BackendServer.FreePort());
