@@ -17,8 +17,6 @@ using RimWorld;
 using UnityEngine;
 using Verse;
 using WorldOfRim.Infrastructure;
-using TwitchAuthNS = WorldOfRim.Infrastructure.TwitchAuth;
-using JsonParserNS = WorldOfRim.Infrastructure.JsonParser;
 
 namespace WorldOfRim.Pawns
 {
@@ -78,7 +76,7 @@ namespace WorldOfRim.Pawns
                 Log.Warning("[WorldOfRim] Pawn generation already in progress.");
                 return;
             }
-            if (!TwitchAuthNS.IsAuthenticated)
+            if (!TwitchAuth.IsAuthenticated)
             {
                 Log.Warning("[WorldOfRim] Not authenticated with Twitch.");
                 return;
@@ -200,14 +198,13 @@ namespace WorldOfRim.Pawns
         {
             string cursor = "";
             int maxPages = PoolRefillThreshold;
-            int page;
-            for (page = 0; page < maxPages; page++)
+            for (int page = 0; page < maxPages; page++)
             {
                 string url = "https://api.twitch.tv/helix/channels/followers?broadcaster_id="
-                    + TwitchAuthNS.StreamerId + "&first=100";
+                    + TwitchAuth.StreamerId + "&first=100";
                 if (!string.IsNullOrEmpty(cursor)) url += "&after=" + cursor;
 
-                string json = TwitchAuthNS.TwitchGet(url);
+                string json = TwitchAuth.TwitchGet(url);
                 if (json == null) return;
 
                 ParseViewersFromData(json, viewers, "follower");
@@ -225,14 +222,13 @@ namespace WorldOfRim.Pawns
         {
             string cursor = "";
             int maxPages = PoolRefillThreshold;
-            int page;
-            for (page = 0; page < maxPages; page++)
+            for (int page = 0; page < maxPages; page++)
             {
                 string url = "https://api.twitch.tv/helix/subscriptions?broadcaster_id="
-                    + TwitchAuthNS.StreamerId + "&first=100";
+                    + TwitchAuth.StreamerId + "&first=100";
                 if (!string.IsNullOrEmpty(cursor)) url += "&after=" + cursor;
 
-                string json = TwitchAuthNS.TwitchGet(url);
+                string json = TwitchAuth.TwitchGet(url);
                 if (json == null) return;
 
                 ParseViewersFromData(json, viewers, "subscriber");
@@ -249,15 +245,15 @@ namespace WorldOfRim.Pawns
         private static void ParseViewersFromData(string json, List<TwitchViewer> viewers,
             string defaultStatus)
         {
-            string data = JsonParserNS.ExtractArrayContent(json, "data");
+            string data = JsonParser.ExtractArrayContent(json, "data");
             if (data == null || data.Trim().Length == 0) return;
 
-            string[] objects = JsonParserNS.SplitObjects(data);
+            string[] objects = JsonParser.SplitObjects(data);
             for (int i = 0; i < objects.Length; i++)
             {
                 string obj = objects[i];
-                string userId = JsonParserNS.ExtractString(obj, "user_id");
-                string userName = JsonParserNS.ExtractString(obj, "user_name");
+                string userId = JsonParser.ExtractString(obj, "user_id");
+                string userName = JsonParser.ExtractString(obj, "user_name");
                 if (userId != null && userName != null)
                 {
                     viewers.Add(new TwitchViewer
@@ -276,9 +272,9 @@ namespace WorldOfRim.Pawns
         /// </summary>
         private static string ExtractPagination(string json)
         {
-            string pag = JsonParserNS.ExtractObject(json, "pagination");
+            string pag = JsonParser.ExtractObject(json, "pagination");
             if (pag == null) return null;
-            return JsonParserNS.ExtractString(pag, "cursor");
+            return JsonParser.ExtractString(pag, "cursor");
         }
 
         /// <summary>
@@ -291,8 +287,7 @@ namespace WorldOfRim.Pawns
         {
             List<string> batchJsons = new List<string>();
 
-            int i;
-            for (i = 0; i < viewers.Count; i++)
+            for (int i = 0; i < viewers.Count; i++)
             {
                 TwitchViewer v = viewers[i];
                 try
@@ -360,8 +355,7 @@ namespace WorldOfRim.Pawns
             int generated = 0;
             List<string> batch = new List<string>();
 
-            int i;
-            for (i = 0; i < needed; i++)
+            for (int i = 0; i < needed; i++)
             {
                 try
                 {
