@@ -161,7 +161,7 @@ namespace WorldOfRim.Extraction
             {
                 // Defs without a content pack are attributed to "Core"; only defs belonging to
                 // outdated mods are processed.
-                string defModName = (def as Def)?.modContentPack?.Name ?? "Core";
+                string defModName = def.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(defModName)) continue;
 
                 // The category is fixed here, so the graphic path and the uiIcon fallback file the
@@ -234,7 +234,7 @@ namespace WorldOfRim.Extraction
                 // WornHead or WornBody, so their keys never clash with the "Apparel" entries from
                 // the first pass.
                 if (!def.IsApparel) continue;
-                string wornModName = (def as Def)?.modContentPack?.Name ?? "Core";
+                string wornModName = def.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(wornModName)) continue;
 
                 // Check if this is a head-only item (Overhead or EyeCover layer)
@@ -293,7 +293,7 @@ namespace WorldOfRim.Extraction
                 // Hair, beards, faces and bodies follow one pattern: skip defs without a path,
                 // then collect only for outdated mods.
                 if (string.IsNullOrEmpty(hair.texPath)) continue;
-                string hairModName = (hair as Def)?.modContentPack?.Name ?? "Core";
+                string hairModName = hair.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(hairModName)) continue;
                 CollectTextures(hair.texPath, hair.defName, hairModName, "Hair", modIdCache, seenTextures, textures);
             }
@@ -306,7 +306,7 @@ namespace WorldOfRim.Extraction
                 foreach (TattooDef tattoo in DefDatabase<TattooDef>.AllDefsListForReading)
                 {
                     if (string.IsNullOrEmpty(tattoo.texPath)) continue;
-                    string tattooModName = (tattoo as Def)?.modContentPack?.Name ?? "Core";
+                    string tattooModName = tattoo.modContentPack?.Name ?? "Core";
                     if (!modsToUpdate.Contains(tattooModName)) continue;
                     // Body tattoos and face tattoos go to separate category folders.
                     string tattooCategory = tattoo.tattooType == TattooType.Body ? "TattooBody" : "TattooFace";
@@ -322,7 +322,7 @@ namespace WorldOfRim.Extraction
                 // drops the current gene's overlays.
                 foreach (GeneDef gene in DefDatabase<GeneDef>.AllDefsListForReading)
                 {
-                    string geneModName = (gene as Def)?.modContentPack?.Name ?? "Core";
+                    string geneModName = gene.modContentPack?.Name ?? "Core";
                     if (!modsToUpdate.Contains(geneModName)) continue;
 
                     // Gene icon in the gene menu
@@ -355,7 +355,7 @@ namespace WorldOfRim.Extraction
             foreach (BeardDef beard in DefDatabase<BeardDef>.AllDefsListForReading)
             {
                 if (string.IsNullOrEmpty(beard.texPath)) continue;
-                string beardModName = (beard as Def)?.modContentPack?.Name ?? "Core";
+                string beardModName = beard.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(beardModName)) continue;
                 CollectTextures(beard.texPath, beard.defName, beardModName, "Beards", modIdCache, seenTextures, textures);
             }
@@ -364,7 +364,7 @@ namespace WorldOfRim.Extraction
             foreach (HeadTypeDef head in DefDatabase<HeadTypeDef>.AllDefsListForReading)
             {
                 if (string.IsNullOrEmpty(head.graphicPath)) continue;
-                string faceModName = (head as Def)?.modContentPack?.Name ?? "Core";
+                string faceModName = head.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(faceModName)) continue;
                 CollectTextures(head.graphicPath, head.defName, faceModName, "Faces", modIdCache, seenTextures, textures);
             }
@@ -375,7 +375,7 @@ namespace WorldOfRim.Extraction
                 // The naked body path gets the same stack and directional lookups as any other
                 // path.
                 if (string.IsNullOrEmpty(body.bodyNakedGraphicPath)) continue;
-                string bodyModName = (body as Def)?.modContentPack?.Name ?? "Core";
+                string bodyModName = body.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(bodyModName)) continue;
                 CollectTextures(body.bodyNakedGraphicPath, body.defName, bodyModName, "Bodies", modIdCache, seenTextures, textures);
             }
@@ -390,7 +390,7 @@ namespace WorldOfRim.Extraction
                 if (seenFactionPaths.Contains(faction.factionIconPath)) continue;
                 seenFactionPaths.Add(faction.factionIconPath);
 
-                string factionModName = (faction as Def)?.modContentPack?.Name ?? "Core";
+                string factionModName = faction.modContentPack?.Name ?? "Core";
                 if (!modsToUpdate.Contains(factionModName)) continue;
                 CollectSingleTexture(faction.factionIconPath, faction.defName, factionModName, "FactionIcon", modIdCache, seenTextures, textures);
             }
@@ -460,7 +460,6 @@ namespace WorldOfRim.Extraction
             Log.Message("[WorldOfRim] Phase 1 terminée : " + textures.Count + " textures collectées. Upload en arrière-plan...");
 
             // ── Phase 2: Upload to Supabase in background thread ──
-            List<TextureData> captured = textures;
             // Only outdated mods whose version was recorded above are passed on; these local
             // versions are what the server rows get patched to.
             Dictionary<string, string> versionsToUpdate = new Dictionary<string, string>();
@@ -471,10 +470,10 @@ namespace WorldOfRim.Extraction
             }
 
             // ExtractAndUpload returns without waiting, so the long event finishes while uploads
-            // continue; the thread is the only user of captured and versionsToUpdate from here on.
+            // continue; the thread is the only user of textures and versionsToUpdate from here on.
             Thread uploadThread = new Thread(delegate()
             {
-                UploadInBackground(captured, versionsToUpdate);
+                UploadInBackground(textures, versionsToUpdate);
             });
             // A background thread does not keep the process alive when the game exits.
             uploadThread.IsBackground = true;
@@ -667,7 +666,7 @@ namespace WorldOfRim.Extraction
                             // Each worker claims the next position in newIndices under the lock,
                             // so every position goes to exactly one worker; a worker stops once
                             // positions run out or the token has been cleared.
-                            lock (storageLock) { int next = storageNextIdx; storageNextIdx = next + 1; i = next; }
+                            lock (storageLock) i = storageNextIdx++;
                             if (i >= toUpload) break;
                             if (string.IsNullOrEmpty(SupabaseClient.SupabaseToken)) break;
                             int idx = newIndices[i];
@@ -676,8 +675,8 @@ namespace WorldOfRim.Extraction
                             bool ok = SupabaseClient.UploadToStorage(allPaths[idx], textures[idx].PngBytes);
                             lock (storageLock)
                             {
-                                int processed = storageProcessed; storageProcessed = processed + 1;
-                                if (ok) { int uploaded = storageUploaded; storageUploaded = uploaded + 1; stored[idx] = true; }
+                                storageProcessed++;
+                                if (ok) { storageUploaded++; stored[idx] = true; }
                                 int pct = storageProcessed * 100 / toUpload;
                                 // Logs once per new tens step. With toUpload 37, the first
                                 // completion gives pct 2 and 2/10 is not above -1/10 (which is 0,
@@ -748,11 +747,9 @@ namespace WorldOfRim.Extraction
                     }
                 }
 
-                // The final totals are copied into locals for the deferred summary message.
-                int _finalStorage = storageUploaded, _finalDb = dbInserted, _skipped = skipped, _modsUpdated = complete ? versionsToUpdate.Count : 0;
                 LongEventHandler.ExecuteWhenFinished(delegate
                 {
-                    Log.Message("[WorldOfRim] Textures : 100% terminé — " + _finalStorage + " storage, " + _finalDb + " DB, " + _skipped + " skippées. " + _modsUpdated + " versions mises à jour.");
+                    Log.Message("[WorldOfRim] Textures : 100% terminé — " + storageUploaded + " storage, " + dbInserted + " DB, " + skipped + " skippées. " + (complete ? versionsToUpdate.Count : 0) + " versions mises à jour.");
                 });
             }
             catch (Exception ex)
@@ -902,9 +899,9 @@ namespace WorldOfRim.Extraction
             // once per name during a run.
             if (cache.TryGetValue(modName, out id)) return id;
 
-            long resolved = SupabaseClient.GetOrCreateMod(modName);
-            cache[modName] = resolved;
-            return resolved;
+            id = SupabaseClient.GetOrCreateMod(modName);
+            cache[modName] = id;
+            return id;
         }
 
         private static byte[] TextureToPng(Texture2D texture, out int originalWidth, out int originalHeight)
@@ -959,13 +956,11 @@ namespace WorldOfRim.Extraction
         private static Texture2D MakeReadable(Texture2D source)
         {
             // Normalize to 256x256 for consistent display across all clients
-            int size = NormalizedSize;
-
             // The whole source is stretched to 256x256 whatever its aspect, so a 128x64 texture
             // fills the square, scaled twice as much vertically as horizontally.
             RenderTexture rt = RenderTexture.GetTemporary(
-                size,
-                size,
+                NormalizedSize,
+                NormalizedSize,
                 0,
                 RenderTextureFormat.Default,
                 RenderTextureReadWrite.Linear
@@ -979,7 +974,7 @@ namespace WorldOfRim.Extraction
             RenderTexture prev = RenderTexture.active;
             RenderTexture.active = rt;
 
-            Texture2D readable = new Texture2D(size, size);
+            Texture2D readable = new Texture2D(NormalizedSize, NormalizedSize);
             // Copies the full 256x256 area into the new texture, and Apply commits the pixels that
             // were read.
             readable.ReadPixels(new Rect(0, 0, NormalizedSize, NormalizedSize), 0, 0);
