@@ -116,10 +116,8 @@ namespace WorldOfRim.Extraction
 
             Log.Message(string.Format("[WorldOfRim] {0} defs collectées. Upload en arrière-plan...", totalDefs));
 
-            // Reference handed to the upload lambda. This thread ends right after starting the
-            // upload and does not touch batches again.
-            var captured = batches;
-            new Thread(() => UploadDefs(captured, totalDefs))
+            // This thread ends right after starting the upload and does not touch batches again.
+            new Thread(() => UploadDefs(batches, totalDefs))
             {
                 IsBackground = true,
                 Name = "WorldOfRim_DefUpload"
@@ -177,13 +175,12 @@ namespace WorldOfRim.Extraction
                         // SupabaseClient.LastError, or "unknown" when that is null.
                         if (result == 0 && !errWarned)
                         {
+                            // Read now, so the queued lambda logs the error of this moment, even
+                            // though it runs later.
                             string err = SupabaseClient.LastError ?? "unknown";
-                            // Copied into locals so the queued lambda logs the values of this
-                            // moment, even though it runs later.
-                            string tbl = table;
                             LongEventHandler.ExecuteWhenFinished(() =>
                             {
-                                Log.Warning("[WorldOfRim] Erreur upsert " + tbl + ": " + err);
+                                Log.Warning("[WorldOfRim] Erreur upsert " + table + ": " + err);
                             });
                             errWarned = true;
                         }
@@ -198,23 +195,20 @@ namespace WorldOfRim.Extraction
                         if (percent / 5 > lastReported / 5)
                         {
                             lastReported = percent;
-                            // Snapshot of the running counters, since uploaded and percent change
-                            // again before the queued message runs.
-                            int _up = uploaded, _pct = percent;
-                            string _t = table;
+                            // Snapshot of the running count, since uploaded changes again before
+                            // the queued message runs.
+                            int uploadedSoFar = uploaded;
                             LongEventHandler.ExecuteWhenFinished(() =>
-                                Log.Message(string.Format("[WorldOfRim] Defs : {0}% ({1}/{2}) — {3}", _pct, _up, total, _t)));
+                                Log.Message(string.Format("[WorldOfRim] Defs : {0}% ({1}/{2}) — {3}", percent, uploadedSoFar, total, table)));
                         }
                     }
                 }
 
-                // Copied for the same reason as the progress snapshot. This summary is queued
-                // whether the loops ran to the end or stopped on a missing token; the ratio
-                // final_/total shows how many rows were accepted.
-                int final_ = uploaded;
+                // This summary is queued whether the loops ran to the end or stopped on a missing
+                // token; the ratio uploaded/total shows how many rows were accepted.
                 LongEventHandler.ExecuteWhenFinished(() =>
                 {
-                    Log.Message(string.Format("[WorldOfRim] Defs : 100% terminé — {0}/{1} envoyées à Supabase.", final_, total));
+                    Log.Message(string.Format("[WorldOfRim] Defs : 100% terminé — {0}/{1} envoyées à Supabase.", uploaded, total));
                 });
             }
             catch (Exception e)
@@ -1083,11 +1077,7 @@ namespace WorldOfRim.Extraction
                     // Fix "None" graphicSide → empty
                     string cleanSide = string.IsNullOrEmpty(graphicSide) || graphicSide == "None" ? "" : graphicSide;
 
-                    // Invariant culture here serves the same purpose as F: a dot as the decimal
-                    // separator in the JSON numbers.
-                    var c0 = System.Globalization.CultureInfo.InvariantCulture;
-
-                    AddTo(batches, "genes", $"{{\"mod_id\":{modId},\"def_name\":\"{Esc(gene.defName)}\",\"metabolism\":{metabolism},\"hair_tag_filter\":\"{Esc(hairTagFilter)}\",\"beard_tag_filter\":\"{Esc(beardTagFilter)}\",\"body_type\":\"{Esc(bodyType)}\",\"forced_hair\":\"{Esc(forcedHair)}\",\"hair_color_override\":\"{Esc(hairColorOverride)}\",\"skin_color_override\":\"{Esc(skinColorOverride)}\",\"skin_color_base\":\"{Esc(skinColorBase)}\",\"forced_head_types\":\"{Esc(forcedHeadTypes)}\",\"graphic_path\":\"{Esc(graphicPath)}\",\"graphic_draw_loc\":\"{Esc(graphicDrawLoc)}\",\"graphic_color_type\":\"{Esc(graphicColorType)}\",\"graphic_draw_order_offset\":{graphicDrawOrderOffset},\"graphic_visible_north\":{(graphicVisibleNorth ? "true" : "false")},\"graphic_side\":\"{Esc(cleanSide)}\",\"graphic_draw_size_x\":{graphicDrawSizeX.ToString(c0)},\"graphic_draw_size_y\":{graphicDrawSizeY.ToString(c0)},\"graphic_narrow_crown_offset\":{graphicNarrowCrownOffset.ToString(c0)},\"offset_south_x\":{offsetSouthX.ToString(c0)},\"offset_south_z\":{offsetSouthZ.ToString(c0)},\"offset_north_x\":{offsetNorthX.ToString(c0)},\"offset_north_z\":{offsetNorthZ.ToString(c0)},\"offset_east_x\":{offsetEastX.ToString(c0)},\"offset_east_z\":{offsetEastZ.ToString(c0)},\"offset_west_x\":{offsetWestX.ToString(c0)},\"offset_west_z\":{offsetWestZ.ToString(c0)},\"default_layer\":{defaultLayer},\"layer_north\":{layerNorth}}}");
+                    AddTo(batches, "genes", $"{{\"mod_id\":{modId},\"def_name\":\"{Esc(gene.defName)}\",\"metabolism\":{metabolism},\"hair_tag_filter\":\"{Esc(hairTagFilter)}\",\"beard_tag_filter\":\"{Esc(beardTagFilter)}\",\"body_type\":\"{Esc(bodyType)}\",\"forced_hair\":\"{Esc(forcedHair)}\",\"hair_color_override\":\"{Esc(hairColorOverride)}\",\"skin_color_override\":\"{Esc(skinColorOverride)}\",\"skin_color_base\":\"{Esc(skinColorBase)}\",\"forced_head_types\":\"{Esc(forcedHeadTypes)}\",\"graphic_path\":\"{Esc(graphicPath)}\",\"graphic_draw_loc\":\"{Esc(graphicDrawLoc)}\",\"graphic_color_type\":\"{Esc(graphicColorType)}\",\"graphic_draw_order_offset\":{graphicDrawOrderOffset},\"graphic_visible_north\":{(graphicVisibleNorth ? "true" : "false")},\"graphic_side\":\"{Esc(cleanSide)}\",\"graphic_draw_size_x\":{F(graphicDrawSizeX)},\"graphic_draw_size_y\":{F(graphicDrawSizeY)},\"graphic_narrow_crown_offset\":{F(graphicNarrowCrownOffset)},\"offset_south_x\":{F(offsetSouthX)},\"offset_south_z\":{F(offsetSouthZ)},\"offset_north_x\":{F(offsetNorthX)},\"offset_north_z\":{F(offsetNorthZ)},\"offset_east_x\":{F(offsetEastX)},\"offset_east_z\":{F(offsetEastZ)},\"offset_west_x\":{F(offsetWestX)},\"offset_west_z\":{F(offsetWestZ)},\"default_layer\":{defaultLayer},\"layer_north\":{layerNorth}}}");
                 }
             }
             catch (Exception) {}
