@@ -91,8 +91,7 @@ public static class TranslationExtractor
         Log.Message($"[WorldOfRim] {translations.Count} traductions collectées. Upload en arrière-plan...");
 
         // After this point only the upload thread reads the list.
-        var captured = translations;
-        new System.Threading.Thread(() => UploadTranslations(captured))
+        new System.Threading.Thread(() => UploadTranslations(translations))
         {
             // A background thread does not keep the process alive, so an upload still running at
             // exit is cut off.
@@ -422,10 +421,9 @@ public static class TranslationExtractor
                 // final message reports the partial count.
                 if (string.IsNullOrEmpty(SupabaseClient.SupabaseToken)) break;
 
-                // batchEnd is a count, not an index: the last batch takes whatever is left, e.g.
-                // 50 when i is 200 of 250.
-                int batchEnd = Math.Min(BatchSize, total - i);
-                List<string> batch = translations.GetRange(i, batchEnd);
+                // The last batch takes whatever is left, e.g. 50 when i is 200 of 250.
+                int batchLength = Math.Min(BatchSize, total - i);
+                List<string> batch = translations.GetRange(i, batchLength);
                 int result = SupabaseClient.UpsertBatch("translations", "def_name,lang", batch);
                 uploaded += result;
 
@@ -442,16 +440,16 @@ public static class TranslationExtractor
                 }
 
                 // Percent of rows attempted so far, e.g. 200 of 250 gives 80.
-                int pct = total > 0 ? ((i + batchEnd) * 100 / total) : BatchSize;
+                int pct = total > 0 ? ((i + batchLength) * 100 / total) : BatchSize;
                 // A progress line is logged each time the percentage enters a new 5-point band.
                 // lastMilestone starts at -1, which integer-divides to 0, so with 250 rows the
                 // batches at 40%, 80% and 100% each log.
                 if (pct / 5 > lastMilestone / 5)
                 {
                     lastMilestone = pct;
-                    // The copies fix the values at this moment for the deferred log call.
-                    int _u = uploaded; int _p = pct;
-                    LongEventHandler.ExecuteWhenFinished(() => Log.Message($"[WorldOfRim] Traductions : {_p}% ({_u}/{total})"));
+                    // The copy fixes the running count at this moment for the deferred log call.
+                    int uploadedSoFar = uploaded;
+                    LongEventHandler.ExecuteWhenFinished(() => Log.Message($"[WorldOfRim] Traductions : {pct}% ({uploadedSoFar}/{total})"));
                 }
             }
 
@@ -464,7 +462,8 @@ public static class TranslationExtractor
         }
         catch (Exception ex)
         {
-            { string msg = ex.Message; LongEventHandler.ExecuteWhenFinished(() => { Log.Error("[WorldOfRim] Erreur upload traductions : " + msg); }); }
+            string msg = ex.Message;
+            LongEventHandler.ExecuteWhenFinished(() => { Log.Error("[WorldOfRim] Erreur upload traductions : " + msg); });
         }
     }
 
