@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Net.WebSockets;
 using RimWorld;
 using RimWorld.Planet;
 using Verse;
@@ -50,11 +49,11 @@ namespace WorldOfRim.Pawns
         public override void FinalizeInit()
         {
             base.FinalizeInit();
-            HasRoyalty = Verse.ModsConfig.RoyaltyActive;
-            HasBiotech = Verse.ModsConfig.BiotechActive;
-            HasAnomaly = Verse.ModsConfig.AnomalyActive;
-            HasIdeology = Verse.ModsConfig.IdeologyActive;
-            Verse.Log.Message($"[WorldOfRim] DLC: Royalty={HasRoyalty} Biotech={HasBiotech} Ideology={HasIdeology} Anomaly={HasAnomaly}");
+            HasRoyalty = ModsConfig.RoyaltyActive;
+            HasBiotech = ModsConfig.BiotechActive;
+            HasAnomaly = ModsConfig.AnomalyActive;
+            HasIdeology = ModsConfig.IdeologyActive;
+            Log.Message($"[WorldOfRim] DLC: Royalty={HasRoyalty} Biotech={HasBiotech} Ideology={HasIdeology} Anomaly={HasAnomaly}");
             PushGameId();
             RestoreDeployQueue();
         }
@@ -70,8 +69,8 @@ namespace WorldOfRim.Pawns
             // CheckForDeadPawns rebuilds the same format, so its death reports carry a matching
             // id.
             string seed = Find.World.info.seedString ?? "unknown";
-            int ticks = Find.World.info.persistentRandomValue;
-            string gameId = $"{seed}_{ticks}";
+            int randomValue = Find.World.info.persistentRandomValue;
+            string gameId = $"{seed}_{randomValue}";
 
             // The PATCH runs on its own thread so the network call does not stall game loading. A
             // failure is only logged, and the push is not retried.
@@ -85,11 +84,11 @@ namespace WorldOfRim.Pawns
                     // inside the hand-built body.
                     string body = "{\"game_id\":\"" + Esc(gameId) + "\"}";
                     SupabaseClient.Patch(url, body, useServiceKey: false);
-                    Verse.Log.Message($"[WorldOfRim] game_id pushed: {gameId}");
+                    Log.Message($"[WorldOfRim] game_id pushed: {gameId}");
                 }
                 catch (Exception ex)
                 {
-                    Verse.Log.Warning("[WorldOfRim] Failed to push game_id: " + ex.Message);
+                    Log.Warning("[WorldOfRim] Failed to push game_id: " + ex.Message);
                 }
             }).Start();
         }
@@ -131,7 +130,7 @@ namespace WorldOfRim.Pawns
                 }
                 catch (Exception ex)
                 {
-                    Verse.Log.Warning("[WorldOfRim] Failed to restore deploy queue: " + ex.Message);
+                    Log.Warning("[WorldOfRim] Failed to restore deploy queue: " + ex.Message);
                 }
             }).Start();
         }
@@ -185,7 +184,7 @@ namespace WorldOfRim.Pawns
                                 }
                                 catch (Exception ex)
                                 {
-                                    Verse.Log.Warning("[WorldOfRim] Failed to update request status: " + ex.Message);
+                                    Log.Warning("[WorldOfRim] Failed to update request status: " + ex.Message);
                                 }
                             }).Start();
                             continue;
@@ -195,7 +194,7 @@ namespace WorldOfRim.Pawns
                         // and the row is then patched to spawned on a fire-and-forget thread so
                         // the tick never waits on the network.
                         SpawnPawn(req);
-                        Verse.Log.Message($"[WorldOfRim] Pawn '{req.pawnName}' spawned via {req.spawnMethod}!");
+                        Log.Message($"[WorldOfRim] Pawn '{req.pawnName}' spawned via {req.spawnMethod}!");
 
                         // Supabase: 상태 업데이트
                         string reqId = req.requestId;
@@ -209,7 +208,7 @@ namespace WorldOfRim.Pawns
                             }
                             catch (Exception ex)
                             {
-                                Verse.Log.Warning("[WorldOfRim] Failed to update request status: " + ex.Message);
+                                Log.Warning("[WorldOfRim] Failed to update request status: " + ex.Message);
                             }
                         }).Start();
                     }
@@ -217,7 +216,7 @@ namespace WorldOfRim.Pawns
                     {
                         // Any exception from spawning or from the Queue branch marks the row
                         // rejected, so it no longer appears as pending on the server.
-                        Verse.Log.Error("[WorldOfRim] Failed to spawn pawn: " + ex.Message);
+                        Log.Error("[WorldOfRim] Failed to spawn pawn: " + ex.Message);
 
                         {
                             string errReqId = req.requestId;
@@ -231,7 +230,7 @@ namespace WorldOfRim.Pawns
                                 }
                                 catch (Exception ex2)
                                 {
-                                    Verse.Log.Warning("[WorldOfRim] Failed to reject failed request: " + ex2.Message);
+                                    Log.Warning("[WorldOfRim] Failed to reject failed request: " + ex2.Message);
                                 }
                             }).Start();
                         }
@@ -314,7 +313,7 @@ namespace WorldOfRim.Pawns
 
                     if (requestId == null || configJson == null)
                     {
-                        Verse.Log.Warning("[WorldOfRim] Failed to parse pawn request JSON.");
+                        Log.Warning("[WorldOfRim] Failed to parse pawn request JSON.");
                         polling = false;
                         return;
                     }
@@ -356,7 +355,7 @@ namespace WorldOfRim.Pawns
                         twitchInfo = new TwitchInfo { twitchId = twitchId };
                     }
 
-                    Verse.Log.Message($"[WorldOfRim] Pawn request received: {pawnName} " +
+                    Log.Message($"[WorldOfRim] Pawn request received: {pawnName} " +
                         $"from {viewerName} (spawn: {method})");
 
                     // Enqueueing uses the same lock that the tick holds while draining, so a
@@ -376,7 +375,7 @@ namespace WorldOfRim.Pawns
                 }
                 catch (Exception ex)
                 {
-                    Verse.Log.Error("[WorldOfRim] Polling error: " + ex.Message);
+                    Log.Error("[WorldOfRim] Polling error: " + ex.Message);
                 }
                 finally
                 {
@@ -434,14 +433,14 @@ namespace WorldOfRim.Pawns
                 string nickname = (pawn.Name as NameTriple)?.Nick ?? pawn.LabelShort;
                 string viewerName = (pawn.Name as NameTriple)?.Last ?? "";
                 string worldSeed = Find.World?.info?.seedString ?? "unknown";
-                int curTicks = Find.World?.info?.persistentRandomValue ?? 0;
+                int randomValue = Find.World?.info?.persistentRandomValue ?? 0;
                 // This uses the same seed_value format as PushGameId. When no world is loaded, the
                 // id becomes "unknown_0".
-                string gameId = $"{worldSeed}_{curTicks}";
+                string gameId = $"{worldSeed}_{randomValue}";
 
                 // The list is created only when a death is found, so no thread is started on quiet
                 // scans.
-                if (deadList == null) deadList = new System.Collections.Generic.List<DeadPawnReport>();
+                if (deadList == null) deadList = new List<DeadPawnReport>();
                 deadList.Add(new DeadPawnReport
                 {
                     twitchId = info.twitchId,
@@ -449,7 +448,7 @@ namespace WorldOfRim.Pawns
                     viewerName = viewerName,
                     gameId = gameId,
                 });
-                Verse.Log.Message($"[WorldOfRim] Pawn death detected: {nickname} (twitch_id={info.twitchId})");
+                Log.Message($"[WorldOfRim] Pawn death detected: {nickname} (twitch_id={info.twitchId})");
             }
             if (deadList == null || deadList.Count == 0) return;
             // The flag is raised only when there is work to do, just before the worker starts.
@@ -485,7 +484,7 @@ namespace WorldOfRim.Pawns
                                 string statusUrl = $"{SupabaseClient.SupabaseUrl}/rest/v1/pawn_requests" +
                                     $"?id=eq.{Uri.EscapeDataString(reqId)}";
                                 SupabaseClient.Patch(statusUrl, "{\"status\":\"dead\"}", useServiceKey: false);
-                                Verse.Log.Message($"[WorldOfRim] Pawn request {reqId} marked as dead.");
+                                Log.Message($"[WorldOfRim] Pawn request {reqId} marked as dead.");
                             }
                             else
                             {
@@ -496,16 +495,16 @@ namespace WorldOfRim.Pawns
                                 string configJson = $"{{\"nickname\":\"{Esc(rpt.nickname)}\",\"slot_index\":1,\"name\":\"{Esc(rpt.viewerName)}\"}}";
                                 string postBody = $"{{\"channel_id\":\"{Esc(channelId)}\",\"twitch_id\":\"{Esc(rpt.twitchId)}\",\"viewer_name\":\"{Esc(rpt.viewerName)}\",\"pawn_config\":{configJson},\"status\":\"dead\",\"game_id\":\"{Esc(rpt.gameId)}\"}}";
                                 SupabaseClient.Post(postUrl, postBody, null, useServiceKey: false);
-                                Verse.Log.Message($"[WorldOfRim] Created dead pawn_request for {rpt.twitchId}.");
+                                Log.Message($"[WorldOfRim] Created dead pawn_request for {rpt.twitchId}.");
                             }
                         }
                         catch (Exception ex)
                         {
-                            Verse.Log.Warning($"[WorldOfRim] Death report error for {rpt.twitchId}: {ex.Message}");
+                            Log.Warning($"[WorldOfRim] Death report error for {rpt.twitchId}: {ex.Message}");
                         }
                     }
                 }
-                catch (Exception ex) { Verse.Log.Warning($"[WorldOfRim] Death check thread error: {ex.Message}"); }
+                catch (Exception ex) { Log.Warning($"[WorldOfRim] Death check thread error: {ex.Message}"); }
                 finally { deathCheckRunning = false; }
             }).Start();
         }
@@ -525,7 +524,7 @@ namespace WorldOfRim.Pawns
                 {
                     if (kvp.Value.twitchId == twitchId && reportedDeadPawns.Remove(kvp.Key))
                     {
-                        Verse.Log.Message($"[WorldOfRim] Cleared dead report for thingId={kvp.Key} twitchId={twitchId}");
+                        Log.Message($"[WorldOfRim] Cleared dead report for thingId={kvp.Key} twitchId={twitchId}");
                         break;
                     }
                 }
@@ -572,17 +571,17 @@ namespace WorldOfRim.Pawns
                     // The event is queued with asynchronous execution off, so its body runs on the
                     // game thread rather than the polling thread, which is where pawns and the map
                     // are touched.
-                    Verse.LongEventHandler.QueueLongEvent(() =>
+                    LongEventHandler.QueueLongEvent(() =>
                     {
                         try
                         {
                             var pawn = TwitchPawnData.Instance?.FindPawnByTwitchId(twitchId);
-                            if (pawn == null || !pawn.Dead) { Verse.Log.Warning($"[WorldOfRim] Resurrect: no dead pawn found for {twitchId}"); return; }
+                            if (pawn == null || !pawn.Dead) { Log.Warning($"[WorldOfRim] Resurrect: no dead pawn found for {twitchId}"); return; }
 
                             // After the resurrection, ClearDeadReport lets CheckForDeadPawns
                             // report this pawn again if it dies later.
-                            RimWorld.ResurrectionUtility.TryResurrect(pawn, null);
-                            Verse.Log.Message($"[WorldOfRim] Pawn resurrected: {pawn.LabelShort}");
+                            ResurrectionUtility.TryResurrect(pawn, null);
+                            Log.Message($"[WorldOfRim] Pawn resurrected: {pawn.LabelShort}");
 
                             ClearDeadReport(twitchId);
                             if (pawn.Map != null)
@@ -603,13 +602,13 @@ namespace WorldOfRim.Pawns
                                     // The row can be marked dead and waiting-resurrect again.
                                     lock (handledResurrectIds) handledResurrectIds.Remove(reqId);
                                 }
-                                catch (Exception ex) { Verse.Log.Warning("[WorldOfRim] Failed to update resurrect status: " + ex.Message); }
+                                catch (Exception ex) { Log.Warning("[WorldOfRim] Failed to update resurrect status: " + ex.Message); }
                             }).Start();
                         }
-                        catch (Exception ex) { Verse.Log.Error($"[WorldOfRim] Resurrect failed: {ex.Message}"); }
+                        catch (Exception ex) { Log.Error($"[WorldOfRim] Resurrect failed: {ex.Message}"); }
                     }, "WorldOfRim_Resurrecting", false, null, true, false);
                 }
-                catch (Exception ex) { Verse.Log.Warning("[WorldOfRim] Resurrect poll error: " + ex.Message); }
+                catch (Exception ex) { Log.Warning("[WorldOfRim] Resurrect poll error: " + ex.Message); }
                 finally { resurrectPolling = false; }
             }).Start();
         }
@@ -686,7 +685,7 @@ namespace WorldOfRim.Pawns
             var map = Find.CurrentMap;
             if (map == null)
             {
-                Verse.Log.Warning("[WorldOfRim] No current map, cannot spawn pawn.");
+                Log.Warning("[WorldOfRim] No current map, cannot spawn pawn.");
                 return;
             }
 
@@ -736,7 +735,7 @@ namespace WorldOfRim.Pawns
             {
                 case SpawnMethod.Queue:
                     // Queue pawns don't reach here (enqueued at spawn request level)
-                    Verse.Log.Warning("[WorldOfRim] Queue should not reach SpawnPawn — enqueue instead.");
+                    Log.Warning("[WorldOfRim] Queue should not reach SpawnPawn — enqueue instead.");
                     // Returning here skips UpsertPawn, the camera jump and the letter.
                     return;
 
@@ -888,7 +887,7 @@ namespace WorldOfRim.Pawns
                     IntVec3 siegePos;
                     try
                     {
-                        siegePos = RimWorld.RCellFinder.FindSiegePositionFrom(center, map);
+                        siegePos = RCellFinder.FindSiegePositionFrom(center, map);
                     }
                     catch { siegePos = center; }
                     GenSpawn.Spawn(pawn, siegePos, map, WipeMode.Vanish);
@@ -951,7 +950,7 @@ namespace WorldOfRim.Pawns
                 var shuttleDef = TransportShipDefOf.Ship_Shuttle;
                 if (shuttleDef == null)
                 {
-                    Verse.Log.Warning("[WorldOfRim] Ship_Shuttle def not found (Royalty DLC required). This should not happen.");
+                    Log.Warning("[WorldOfRim] Ship_Shuttle def not found (Royalty DLC required). This should not happen.");
                     GenSpawn.Spawn(pawn, fallback, map, WipeMode.Vanish);
                     return fallback;
                 }
@@ -965,7 +964,7 @@ namespace WorldOfRim.Pawns
             }
             catch (Exception ex)
             {
-                Verse.Log.Warning("[WorldOfRim] Shuttle spawn failed: " + ex.Message);
+                Log.Warning("[WorldOfRim] Shuttle spawn failed: " + ex.Message);
                 GenSpawn.Spawn(pawn, fallback, map, WipeMode.Vanish);
                 return fallback;
             }
@@ -988,7 +987,7 @@ namespace WorldOfRim.Pawns
             }
             catch (Exception ex)
             {
-                Verse.Log.Warning("[WorldOfRim] Failed to setup raid AI: " + ex.Message);
+                Log.Warning("[WorldOfRim] Failed to setup raid AI: " + ex.Message);
             }
         }
 
@@ -1005,7 +1004,7 @@ namespace WorldOfRim.Pawns
             }
             catch (Exception ex)
             {
-                Verse.Log.Warning("[WorldOfRim] Siege setup failed, falling back to assault: " + ex.Message);
+                Log.Warning("[WorldOfRim] Siege setup failed, falling back to assault: " + ex.Message);
                 SetupRaidBehavior(pawn, faction, map);
             }
         }
@@ -1042,7 +1041,7 @@ namespace WorldOfRim.Pawns
             }
             catch (Exception ex)
             {
-                Verse.Log.Warning("[WorldOfRim] Failed to give black apparel: " + ex.Message);
+                Log.Warning("[WorldOfRim] Failed to give black apparel: " + ex.Message);
             }
         }
 
@@ -1057,7 +1056,7 @@ namespace WorldOfRim.Pawns
             {
                 // 내부 폰 스폰 없이 빈 껍데기 — 폰은 지연 스폰
                 var spawner = ThingMaker.MakeThing(ThingDefOf.TunnelHiveSpawner);
-                var tunnel = spawner as RimWorld.TunnelHiveSpawner;
+                var tunnel = spawner as TunnelHiveSpawner;
                 if (tunnel != null)
                 {
                     // Zero insect points and spawnHive set to false leave only the tunnel visual,
@@ -1086,11 +1085,11 @@ namespace WorldOfRim.Pawns
                     tunnelThing = spawner,
                 });
 
-                Verse.Log.Message($"[WorldOfRim] Tunnel spawner placed at {cell}, pawn will emerge in {delayTicks} ticks");
+                Log.Message($"[WorldOfRim] Tunnel spawner placed at {cell}, pawn will emerge in {delayTicks} ticks");
             }
             catch (Exception ex)
             {
-                Verse.Log.Warning("[WorldOfRim] Tunnel spawn failed, spawning directly: " + ex.Message);
+                Log.Warning("[WorldOfRim] Tunnel spawn failed, spawning directly: " + ex.Message);
                 GenSpawn.Spawn(pawn, cell, map, WipeMode.Vanish);
                 if (isEnemy && pawn.Faction != null)
                     SetupRaidBehavior(pawn, pawn.Faction, map);
@@ -1148,7 +1147,7 @@ namespace WorldOfRim.Pawns
                     }
                     catch (Exception ex)
                     {
-                        Verse.Log.Error("[WorldOfRim] Deferred spawn failed: " + ex.Message);
+                        Log.Error("[WorldOfRim] Deferred spawn failed: " + ex.Message);
                     }
                 }
             }
