@@ -122,14 +122,12 @@ namespace WorldOfRim.Pawns
 
                 // ── Generate base pawn ───────────────────────────────────────────
                 // No Colonist extraStartingSkill bonuses — character build supplies all attributes.
-                PawnKindDef pawnKindDef = PawnKindDefOf.Colonist;
-                Faction    pawnFaction  = faction;
                 // Relation generation is switched off here, and the ClearAllRelations call below
                 // removes any relations that still appear. Pregnancy is disallowed, and
                 // fixedGender is only pinned when the config named a gender.
                 var request = new PawnGenerationRequest(
-                    kind:              pawnKindDef,
-                    faction:           pawnFaction,
+                    kind:              PawnKindDefOf.Colonist,
+                    faction:           faction,
                     context:           PawnGenerationContext.NonPlayer,
                     tile:              null,
                     forceGenerateNewPawn: false,
@@ -275,7 +273,7 @@ namespace WorldOfRim.Pawns
                     // ticks; 0, negatives, values above 5000 or non-integers leave the generated
                     // age.
                     if (int.TryParse(ageBioStr, out int ageBio) && ageBio > 0 && ageBio <= 5000)
-                        pawn.ageTracker.AgeBiologicalTicks = (long)ageBio * 3600000L;  // years → ticks
+                        pawn.ageTracker.AgeBiologicalTicks = ageBio * 3600000L;  // years → ticks
                 }
 
                 // ── Chronological age ────────────────────────────────────────────
@@ -285,7 +283,7 @@ namespace WorldOfRim.Pawns
                     // Accepted range is 1 to 50000, using the same multiplier as biological age.
                     // The two ages are validated and applied independently of each other.
                     if (int.TryParse(ageChrStr, out int ageChr) && ageChr > 0 && ageChr <= 50000)
-                        pawn.ageTracker.AgeChronologicalTicks = (long)ageChr * 3600000L;
+                        pawn.ageTracker.AgeChronologicalTicks = ageChr * 3600000L;
                 }
 
                 // ── Favourite colour ─────────────────────────────────────────────
