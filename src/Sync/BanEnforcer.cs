@@ -268,8 +268,8 @@ namespace WorldOfRim.Sync
 
                     foreach (ThoughtDef dt in deathThoughts)
                     {
-                        int count = 0;
-                        before.TryGetValue(dt, out count);
+                        int recorded = 0;
+                        before.TryGetValue(dt, out recorded);
 
                         int current = 0;
                         foreach (Thought_Memory mem in pawn.needs.mood.thoughts.memories.Memories)
@@ -277,24 +277,24 @@ namespace WorldOfRim.Sync
 
                         // Zero or negative means no new memories of this def, so nothing is
                         // removed.
-                        int toRemove = current - count;
+                        int toRemove = current - recorded;
                         while (toRemove > 0)
                         {
-                            Thought_Memory oldest = null;
+                            Thought_Memory newest = null;
                             foreach (Thought_Memory mem in pawn.needs.mood.thoughts.memories.Memories)
                             {
                                 if (mem.def == dt)
                                 {
                                     // Picks the memory with the smallest age, the most recently
                                     // formed one, as the one added by this kill.
-                                    if (oldest == null || mem.age < oldest.age)
-                                        oldest = mem;
+                                    if (newest == null || mem.age < newest.age)
+                                        newest = mem;
                                 }
                             }
                             // Stops if no matching memory is left, so the loop can't spin when the
                             // counts disagree.
-                            if (oldest == null) break;
-                            pawn.needs.mood.thoughts.memories.RemoveMemory(oldest);
+                            if (newest == null) break;
+                            pawn.needs.mood.thoughts.memories.RemoveMemory(newest);
                             toRemove--;
                         }
                     }
