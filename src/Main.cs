@@ -428,7 +428,7 @@ namespace WorldOfRim
             {
                 try
                 {
-                    string url = "https://your-project.supabase.example/rest/v1/streamer_config?channel_id=eq." + Uri.EscapeDataString(channelId);
+                    string url = SupabaseClient.SupabaseUrl + "/rest/v1/streamer_config?channel_id=eq." + Uri.EscapeDataString(channelId);
                     string response = SupabaseClient.Patch(url, json, false);
                     if (response != null)
                         Log.Message("[WorldOfRim] Config saved to Supabase.");
@@ -463,7 +463,7 @@ namespace WorldOfRim
             {
                 try
                 {
-                    string url = "https://your-project.supabase.example/rest/v1/streamer_config?channel_id=eq."
+                    string url = SupabaseClient.SupabaseUrl + "/rest/v1/streamer_config?channel_id=eq."
                                + Uri.EscapeDataString(channelId) + "&limit=1";
                     string response = SupabaseClient.Get(url, false);
 
