@@ -15,7 +15,6 @@ using UnityEngine;
 using Verse;
 using WorldOfRim.Factions;
 using WorldOfRim.Infrastructure;
-using TranslatorVerse = Verse.Translator;
 using WorldOfRim.Pawns;
 
 namespace WorldOfRim.Patches
@@ -75,7 +74,7 @@ namespace WorldOfRim.Patches
                 combined.AddRange(injected);
                 __result = combined;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // An exception thrown before the assignment leaves the original result in place,
                 // and only the message is logged.
@@ -127,7 +126,7 @@ namespace WorldOfRim.Patches
                 // Apply faction goodwills from DB
                 ApplyDbRelations(allFactions);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Log.Error("[WorldOfRim] FactionGenerator patch error: " + e.Message);
             }
@@ -172,7 +171,7 @@ namespace WorldOfRim.Patches
                                 Find.WorldPawns.PassToWorld(leader, RimWorld.Planet.PawnDiscardDecideMode.Decide);
                         }
                     }
-                    catch (System.Exception e)
+                    catch (Exception e)
                     {
                         Log.Warning("[WorldOfRim] Failed to create leader for '" + entry.name + "': " + e.Message);
                     }
@@ -193,7 +192,7 @@ namespace WorldOfRim.Patches
             // Build a lookup: DB faction id -> WorldFaction in game
             // We match by faction.Name against the DB entry name
             Dictionary<string, Faction> nameToFaction = new Dictionary<string, Faction>();
-            foreach (WorldOfRim.Factions.FactionEntry dbFaction in WorldFactionPool.AllFactions)
+            foreach (FactionEntry dbFaction in WorldFactionPool.AllFactions)
             {
                 foreach (Faction worldFaction in allFactions)
                 {
@@ -207,7 +206,7 @@ namespace WorldOfRim.Patches
                 }
             }
 
-            foreach (WorldOfRim.Factions.FactionRelationEntry rel in WorldFactionPool.AllRelations)
+            foreach (FactionRelationEntry rel in WorldFactionPool.AllRelations)
             {
                 Faction fA, fB;
                 // Relations that reference an id with no matching in-game faction are skipped.

@@ -83,17 +83,17 @@ namespace WorldOfRim.UI
             string channelId = Main.Settings.channelId ?? "";
 
             // Escape strings for JSON
-            string safeEmail   = WorldOfRim.Infrastructure.SupabaseClient.EscapeJsonPublic(email.Trim());
-            string safeMessage = WorldOfRim.Infrastructure.SupabaseClient.EscapeJsonPublic(message.Trim());
+            string safeEmail   = SupabaseClient.EscapeJsonPublic(email.Trim());
+            string safeMessage = SupabaseClient.EscapeJsonPublic(message.Trim());
 
             string bodyJson = "{\"source\":\"mod\",\"user_id\":\""+streamerId+"\",\"channel_id\":\""+channelId+"\",\"email\":\""+safeEmail+"\",\"message\":\""+safeMessage+"\"}";
 
             string url = "https://bugreports.example/rest/v1/bug_reports";
-            string result = WorldOfRim.Infrastructure.SupabaseClient.Upsert(url, bodyJson);
+            string result = SupabaseClient.Upsert(url, bodyJson);
 
             // The send counts as successful when a result came back or no LastError is set. The
             // fields are cleared only then, so a failed send keeps the text for another try.
-            if (result != null || WorldOfRim.Infrastructure.SupabaseClient.LastError == null)
+            if (result != null || SupabaseClient.LastError == null)
             {
                 status = Translator.Translate("WorldOfRim_BugReportSent");
                 message = "";
@@ -102,7 +102,7 @@ namespace WorldOfRim.UI
             else
             {
                 status = "!" + Translator.Translate("WorldOfRim_BugReportError");
-                Log.Warning("[WorldOfRim] Bug report failed: " + WorldOfRim.Infrastructure.SupabaseClient.LastError);
+                Log.Warning("[WorldOfRim] Bug report failed: " + SupabaseClient.LastError);
             }
         }
     }

@@ -4,6 +4,7 @@
  * GetPlateTexture builds a rounded-rectangle texture with a soft border and caches it by size and
  * colours.
  */
+using System.Collections.Generic;
 using UnityEngine;
 using Verse;
 using WorldOfRim.Pawns;
@@ -12,7 +13,7 @@ namespace WorldOfRim.UI
 {
     public static class TwitchNameplateRenderer
     {
-        public static bool TryDrawNameplate(Verse.Pawn pawn, Vector2 pos, float alpha)
+        public static bool TryDrawNameplate(Pawn pawn, Vector2 pos, float alpha)
         {
             if (!PawnBuilder.IsTwitchPawn(pawn)) return false;
             TwitchInfo info = TwitchPawnData.Instance.GetTwitchInfo(pawn);
@@ -46,8 +47,8 @@ namespace WorldOfRim.UI
         /// <summary>
         /// Textures are built once per key and stay in this static dictionary from then on.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<string, Texture2D> plateCache
-            = new System.Collections.Generic.Dictionary<string, Texture2D>();
+        private static Dictionary<string, Texture2D> plateCache
+            = new Dictionary<string, Texture2D>();
 
         private static Texture2D GetPlateTexture(int width, int height, Color bgColor, Color borderColor, int radius)
         {

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using RimWorld;
 using Verse;
 using WorldOfRim.Pawns;
-using WorldOfRim.UI;
 
 namespace WorldOfRim.UI
 {
