@@ -212,7 +212,7 @@ public static class TranslationExtractor
                 // Every named WorkTags value except None is read through the game's
                 // translated-label helper and stored under WorkTag_ plus the enum name, e.g.
                 // WorkTag_Social; empty labels are skipped.
-                foreach (WorkTags wt in System.Enum.GetValues(typeof(WorkTags)))
+                foreach (WorkTags wt in Enum.GetValues(typeof(WorkTags)))
                 {
                     if (wt == WorkTags.None) continue;
                     string lbl = WorkTypeDefsUtility.LabelTranslated(wt);

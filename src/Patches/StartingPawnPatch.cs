@@ -160,7 +160,7 @@ namespace WorldOfRim.Patches
 
             try
             {
-                var factionsField = HarmonyLib.Traverse.Create(__instance).Field("factions");
+                var factionsField = Traverse.Create(__instance).Field("factions");
                 var originalFactions = factionsField.GetValue<List<FactionDef>>();
                 if (originalFactions == null) return;
 

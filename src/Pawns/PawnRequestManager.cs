@@ -320,11 +320,10 @@ namespace WorldOfRim.Pawns
 
                     SpawnMethod method = ParseSpawnMethod(spawnTypeStr);
 
-                    string pawnName;
                     string configName = JsonParser.ExtractString(configJson, "name");
                     // The display name is chosen in this order: the viewer_name column, then the
                     // name inside pawn_config, then "Colonist".
-                    pawnName = viewerName ?? configName ?? "Colonist";
+                    string pawnName = viewerName ?? configName ?? "Colonist";
 
                     // Twitch 데이터 파싱 (pawn_config에서)
                     TwitchInfo twitchInfo = null;

@@ -615,9 +615,9 @@ namespace WorldOfRim.Pawns
                 if (pawn.style != null)
                 {
                     // The NoTattoo defs count as having no tattoo, so no key is written for them.
-                    if (pawn.style.BodyTattoo != null && pawn.style.BodyTattoo != RimWorld.TattooDefOf.NoTattoo_Body)
+                    if (pawn.style.BodyTattoo != null && pawn.style.BodyTattoo != TattooDefOf.NoTattoo_Body)
                         sb.Append(",\"tattoo_body\":\"" + SupabaseClient.EscapeJsonPublic(pawn.style.BodyTattoo.defName) + "\"");
-                    if (pawn.style.FaceTattoo != null && pawn.style.FaceTattoo != RimWorld.TattooDefOf.NoTattoo_Face)
+                    if (pawn.style.FaceTattoo != null && pawn.style.FaceTattoo != TattooDefOf.NoTattoo_Face)
                         sb.Append(",\"tattoo_face\":\"" + SupabaseClient.EscapeJsonPublic(pawn.style.FaceTattoo.defName) + "\"");
                 }
             }
