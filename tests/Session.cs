@@ -20,6 +20,9 @@ public class Session
         HostStart.StartBackend();
         HostStart.LoadMod();
         Connect();
+        // Tests begin once the uploads that sign-in started have ended, so that none of them
+        // overlaps a test that makes the backend fail.
+        WaitFor(() => Logged("Defs : 100%") && Logged("Traductions : 100%") && Logged("Textures : 100%"));
     }
 
     public static void Connect()

@@ -168,7 +168,6 @@ public class SessionTests
     [Fact]
     public void FailedTextureUploadsGetNoRowsAndLeaveTheModOutdated()
     {
-        WaitFor(() => Logged("Textures : 100%")); // the session's own upload has ended
         long mod = SupabaseClient.GetOrCreateMod("Retry Mod");
         var texture = new TextureData { ModId = mod, ModName = "Retry Mod", DefName = "Thing", Category = "Items", PngBytes = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' } };
         var upload = typeof(WorldOfRim.Extraction.TextureExtractor).GetMethod("UploadInBackground", BindingFlags.NonPublic | BindingFlags.Static);
