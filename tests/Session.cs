@@ -22,7 +22,7 @@ public class Session
         Connect();
         // Tests begin once the uploads that sign-in started have ended, so that none of them
         // overlaps a test that makes the backend fail.
-        WaitFor(() => Logged("Defs : 100%") && Logged("Traductions : 100%") && Logged("Textures : 100%"));
+        WaitFor(() => Logged("Defs : 100% terminé") && Logged("Traductions : 100% terminé") && Logged("Textures : 100% terminé"));
     }
 
     public static void Connect()

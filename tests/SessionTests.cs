@@ -148,7 +148,6 @@ public class SessionTests
     [Fact]
     public void UploadsDefsTranslationsAndTextures()
     {
-        WaitFor(() => Logged("Textures : 100%"));
         var paths = Server.Table("textures").Select(t => t["storage_path"].ToString()).ToList();
         Assert.Contains("World_of_Rim/ModIcon/fr_ixlelin_worldofrim_none.png", paths);
         Assert.Contains("Core/Hair/Bob_none.png", paths);
@@ -156,7 +155,6 @@ public class SessionTests
         foreach (string path in paths)
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Server.StorageObject("textures/" + path).Take(4));
         Assert.Equal("1.0.0", Rows("mods", "name", "World of Rim").Single()["version"].ToString());
-        WaitFor(() => Logged("Defs : 100% terminé"));
         Assert.NotEmpty(Server.Table("hair_styles"));
         Assert.Contains(Server.Table("translations"), r => r["def_name"].ToString() == "Kind");
 
